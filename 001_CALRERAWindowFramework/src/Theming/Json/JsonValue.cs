@@ -1,0 +1,5 @@
+#nullable enable
+using System;
+using System.Globalization;
+using System.Text;
+namespace CALRERA.WindowFramework.Theming.Json{public sealed class JsonValue:JsonNode{readonly JsonKind _kind;internal string? Raw{get;}public override JsonKind Type=>_kind;public JsonValue(string value){_kind=value==null?JsonKind.Null:JsonKind.String;Raw=value;}public JsonValue(bool value){_kind=JsonKind.Boolean;Raw=value?"true":"false";}JsonValue(string?value,JsonKind kind){Raw=value;_kind=kind;}internal static JsonValue Number(string value,bool integer){if(!(double.TryParse(value,NumberStyles.Float,CultureInfo.InvariantCulture,out double d))||double.IsNaN(d)||double.IsInfinity(d))throw new ArgumentException("Finite JSON number required.");return new JsonValue(value,integer?JsonKind.Integer:JsonKind.Float);}public static JsonValue CreateNull()=>new JsonValue(null,JsonKind.Null);public override JsonNode DeepClone()=>new JsonValue(Raw,_kind);internal override void Write(StringBuilder t,bool pretty,int depth){if(_kind==JsonKind.String)WriteString(t,Raw!);else t.Append(_kind==JsonKind.Null?"null":Raw);}}}
