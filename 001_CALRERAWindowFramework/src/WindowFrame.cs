@@ -2156,7 +2156,7 @@ namespace CALRERA.WindowFramework
                 _optionsMenu.AddManipulator(new ContextMenuActivator(ContextMenuConfig));
 
                 // Register header click manipulator for fullscreen toggle
-                _header.AddManipulator(new ClickActivatorConfigurable(clickCount: 2, onClick: () => Fullscreen = !Fullscreen));
+                _header.AddManipulator(new ClickActivatorConfigurable(clickCount: 2, action: () => Fullscreen = !Fullscreen));
 
                 // Register header dragger if none exists yet
                 if (_dragger == null)

@@ -1336,10 +1336,10 @@ namespace CALRERA.WindowFramework
             // records them.
             if (panel == null)
             {
-                WindowFrameTelemetry.LogStyleSheet("PANEL_SHEETS_SKIPPED", reason: "NoAttachedPanel");
+                WindowFrameTelemetry.LogStyleSheet("PANEL_SHEETS_SKIPPED", null, null, "NoAttachedPanel");
                 return;
             }
-            WindowFrameTelemetry.LogStyleSheet("PANEL_SHEETS_BEGIN", panel.visualTree, reason: "BeforeChanges", count: panel.visualTree.styleSheets.count);
+            WindowFrameTelemetry.LogStyleSheet("PANEL_SHEETS_BEGIN", panel.visualTree, null, "BeforeChanges", count: panel.visualTree.styleSheets.count);
 
             // Only sheets this controller applied last time are removed, so sheets authored on the
             // panel by other code stay in place. A sheet present in both the old and the new set
@@ -1361,7 +1361,7 @@ namespace CALRERA.WindowFramework
                     "PANEL_SHEET_ADDED", panel.visualTree, sheet, present ? "AlreadyPresent" : "Added", panel.visualTree.styleSheets.count);
             }
             WindowFrameTelemetry.LogStyleSheet(
-                "PANEL_SHEETS_END", panel.visualTree, reason: "ChangesSubmittedNotLayout",
+                "PANEL_SHEETS_END", panel.visualTree, null, "ChangesSubmittedNotLayout",
                 count: panel.visualTree.styleSheets.count);
         }
         /// <summary>

@@ -282,7 +282,7 @@ namespace CALRERA.WindowFramework
         public ThemeApplyMethods ThemeApplyMethod { get => _themeApplyMethod; set { if (_themeApplyMethod != value) { SetField(ref _themeApplyMethod, value); } } }
 
         [SerializeField, DontCreateProperty]
-        private ThemeApplyMethods _themeApplyMethod = ThemeApplyMethods.WindowFramesOnly;
+        private ThemeApplyMethods _themeApplyMethod = ThemeApplyMethods.WindowsFramesOnly;
 
         [CreateProperty] public bool PlayerThemesEnabled { get => playerThemesEnabled; set => SetField(ref playerThemesEnabled, value); }
         [CreateProperty] public string PlayerThemesFolderName

@@ -159,7 +159,7 @@ namespace CALRERA.WindowFramework
             });
         }
 
-        internal (float motion, float spacing, float fade) QueuePresentation => (_motionMs, _spacing, _fadeZone);
+        internal (float MotionMilliseconds, float CardGap, float BottomFade) QueuePresentation => (_motionMs, _spacing, _fadeZone);
 
         internal void ApplyQueuePresentation(float motion, float spacing, float fade)
         {
@@ -184,7 +184,7 @@ namespace CALRERA.WindowFramework
                 TelemetryChannel.WindowGeometry,
                 nameof(WindowModal),
                 "Requested",
-                contentCount: _cards.Count);
+                count: _cards.Count);
             if (card == null)
             {
                 throw new ArgumentNullException(nameof(card));
@@ -250,7 +250,7 @@ namespace CALRERA.WindowFramework
                     TelemetryChannel.WindowGeometry,
                     nameof(WindowModal),
                     entry == null ? "NotQueued" : "AlreadyClosing",
-                    contentCount: _cards.Count);
+                    count: _cards.Count);
                 return false;
             }
 
@@ -260,7 +260,7 @@ namespace CALRERA.WindowFramework
                 TelemetryChannel.WindowGeometry,
                 nameof(WindowModal),
                 "Closing",
-                contentCount: _cards.Count);
+                count: _cards.Count);
             // Set before layout so the closing card keeps its current translate while fading, and
             // still reserves its space.
             entry.Closing = true;
@@ -330,7 +330,7 @@ namespace CALRERA.WindowFramework
                 TelemetryChannel.WindowGeometry,
                 nameof(WindowModal),
                 "Completed",
-                contentCount: _cards.Count);
+                count: _cards.Count);
             _clearing = true;
             // Copied because RemoveImmediately changes the list.
             foreach (CardEntry entry in _cards.ToArray())
@@ -355,7 +355,7 @@ namespace CALRERA.WindowFramework
                 TelemetryChannel.WindowGeometry,
                 nameof(WindowModal),
                 "Completed",
-                contentCount: _cards.Count);
+                count: _cards.Count);
             // The window closes with its last card. Otherwise focus moves to the new head.
             if (_cards.Count == 0)
             {

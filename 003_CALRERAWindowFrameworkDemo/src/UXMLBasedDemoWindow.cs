@@ -164,7 +164,7 @@ namespace CALRERA.WindowFramework.Demo
                         new ContextMenuItem("Crush can on forehead", () => { Debug.Log("Ouch, now you have a can sized ring on your forehead"); }, () => true),
                     }
                 };
-                element.AddManipulator(new ContextMenuActivator(menuConfig, mouseButton: MouseButton.RightMouse));
+                element.AddManipulator(new ContextMenuActivator(menuConfig, button: MouseButton.RightMouse));
             }
 
             if (this.Q("RightClickIcon") != null)
@@ -180,7 +180,7 @@ namespace CALRERA.WindowFramework.Demo
                         new ContextMenuItem("Dig a hole", () => { Debug.Log("Dig a hole clicked"); }, () => true, () => !pickaxeEquiped)
                     }
                 };
-                element.AddManipulator(new ContextMenuActivator(menuConfig, mouseButton: MouseButton.RightMouse));
+                element.AddManipulator(new ContextMenuActivator(menuConfig, button: MouseButton.RightMouse));
             }
         }
 
@@ -455,7 +455,7 @@ namespace CALRERA.WindowFramework.Demo
                     if (WindowFrameController.Instance?.RootElement != null)
                     {
                         var menu = new WindowFrameContextMenu();
-                        menu.Show(new Vector2(350, 250), menuConfig, WindowFrameController.Instance.RootElement);
+                        menu.Show(new Vector2(350, 250), menuConfig, WindowFrameController.Instance.RootElement, null);
                         if (logLabel != null)
                             logLabel.text = $"[ShowContextMenuUnit] Floating context menu triggered at (350, 250).";
                     }

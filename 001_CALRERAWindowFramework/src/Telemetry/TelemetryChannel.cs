@@ -3,7 +3,7 @@ using System;
 namespace CALRERA.WindowFramework.Telemetry
 {
     /// <summary>
-    /// Each channel is its own bit, and All = 63. A new channel takes 64 and must also be added to
+    /// Each channel is its own bit, and All = 511. A new channel takes 512 and must also be added to
     /// All.
     /// </summary>
     [Flags]
@@ -16,6 +16,9 @@ namespace CALRERA.WindowFramework.Telemetry
         ContextMenu = 8,
         WindowSnapping = 16,
         WindowDocking = 32,
-        All = WindowGeometry | PointerHitTest | Tooltips | ContextMenu | WindowSnapping | WindowDocking
+        CoreApi = 64,
+        OverlayUi = 128,
+        VisualScripting = 256,
+        All = WindowGeometry | PointerHitTest | Tooltips | ContextMenu | WindowSnapping | WindowDocking | CoreApi | OverlayUi | VisualScripting
     }
 }

@@ -93,7 +93,7 @@ namespace CALRERA.WindowFramework.Telemetry
             string outcome,
             int records,
             bool windowRecord = false,
-            VisualElement scope = null)
+            VisualElement root = null)
         {
             if (!Enabled || (ActiveChannels & TelemetryChannel.WindowGeometry) == 0)
                 return;
@@ -110,7 +110,7 @@ namespace CALRERA.WindowFramework.Telemetry
 
             var sb = new StringBuilder(320);
             sb.Append("[WFW-TELEM:").Append(eventName).Append("] {");
-            AppendTraceIdentity(sb, scope);
+            AppendTraceIdentity(sb, root);
             AppendField(sb, "channel", TelemetryChannel.WindowGeometry.ToString());
             sb.Append(',');
             AppendField(sb, "outcome", outcome);

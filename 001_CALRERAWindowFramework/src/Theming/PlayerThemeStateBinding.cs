@@ -104,7 +104,7 @@ namespace CALRERA.WindowFramework.Theming
                     _backgroundToken = background;
                     _imageToken = imageToken;
                     _tintToken = tintToken;
-                    _surface = new PlayerThemeSurfaceBinding(_element, _source).MapAppearance(background, images: imageToken);
+                    _surface = new PlayerThemeSurfaceBinding(_element, _source).MapAppearance(background, image: imageToken);
                     if (tintToken != null)
                         _surface.MapTint(tintToken);
                 }

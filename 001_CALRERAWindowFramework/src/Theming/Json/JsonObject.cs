@@ -1,0 +1,25 @@
+#nullable enable
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Text;
+namespace CALRERA.WindowFramework.Theming.Json{public sealed class JsonObject:JsonNode{const int MaximumDepth=32;readonly List<JsonProperty>_properties=new List<JsonProperty>();public override JsonKind Type=>JsonKind.Object;public int Count=>_properties.Count;public IEnumerable<JsonProperty>Properties()=>_properties.AsReadOnly();
+public JsonNode? this[string name]{get{foreach(var p in _properties)if(p.Name==name)return p.Value;return null;}set{var node=value??JsonValue.CreateNull();for(int i=0;i<_properties.Count;i++)if(_properties[i].Name==name){_properties[i]=new JsonProperty(name,node);return;}_properties.Add(new JsonProperty(name,node));}}
+public override JsonNode DeepClone(){var o=new JsonObject();foreach(var p in _properties)o._properties.Add(new JsonProperty(p.Name,p.Value.DeepClone()));return o;}
+internal override void Write(StringBuilder t,bool pretty,int depth){if(depth>MaximumDepth)throw new InvalidOperationException("JSON output exceeds depth limit.");t.Append('{');for(int i=0;i<_properties.Count;i++){if(i>0)t.Append(',');if(pretty){t.Append('\n');Indent(t,depth+1);}WriteString(t,_properties[i].Name);t.Append(pretty?": ":":");_properties[i].Value.Write(t,pretty,depth+1);}if(pretty&&_properties.Count>0){t.Append('\n');Indent(t,depth);}t.Append('}');}
+/// <summary>
+/// Reads one JSON object. Syntax errors, duplicate keys and nesting deeper than 32 throw
+/// JsonParseException with the line and position where reading stopped.
+/// </summary>
+public static JsonObject Parse(string json){if(json==null)throw new ArgumentNullException(nameof(json));var reader=new Reader(json);reader.Skip();if(reader.Peek()!='{')throw reader.Fail("A JSON object is required.");var result=(JsonObject)reader.Value(0);reader.Skip();if(reader.Position<json.Length)throw reader.Fail("Unexpected text after the JSON object.");return result;}
+sealed class Reader{readonly string _s;public int Position;public Reader(string s){_s=s;}public char Peek()=>Position<_s.Length?_s[Position]:'\0';
+public JsonParseException Fail(string message){int line=1,column=1;for(int i=0;i<Position&&i<_s.Length;i++){if(_s[i]=='\n'){line++;column=1;}else column++;}return new JsonParseException(message,line,column);}
+public void Skip(){while(Position<_s.Length&&(_s[Position]==' '||_s[Position]=='\t'||_s[Position]=='\n'||_s[Position]=='\r'))Position++;}
+void Expect(char c){Skip();if(Peek()!=c)throw Fail("Expected '"+c+"'.");Position++;}
+public JsonNode Value(int depth){Skip();char c=Peek();if(c=='{'||c=='['){if(depth>=MaximumDepth)throw Fail("JSON nesting exceeds depth limit.");return c=='{'?Object(depth+1):Array(depth+1);}if(c=='"')return new JsonValue(String());if(c=='-'||(c>='0'&&c<='9'))return Number();if(Word("true"))return new JsonValue(true);if(Word("false"))return new JsonValue(false);if(Word("null"))return JsonValue.CreateNull();throw Fail("Unexpected character.");}
+bool Word(string w){if(string.CompareOrdinal(_s,Position,w,0,w.Length)!=0)return false;Position+=w.Length;return true;}
+JsonObject Object(int depth){var o=new JsonObject();var names=new HashSet<string>(StringComparer.Ordinal);Position++;Skip();if(Peek()=='}'){Position++;return o;}while(true){Skip();if(Peek()!='"')throw Fail("Expected a property name.");int start=Position;string name=String();if(!names.Add(name)){Position=start;throw Fail("Duplicate key \""+name+"\".");}Expect(':');o._properties.Add(new JsonProperty(name,Value(depth)));Skip();if(Peek()==','){Position++;continue;}Expect('}');return o;}}
+JsonArray Array(int depth){var a=new JsonArray();Position++;Skip();if(Peek()==']'){Position++;return a;}while(true){a.Add(Value(depth));Skip();if(Peek()==','){Position++;continue;}Expect(']');return a;}}
+string String(){var t=new StringBuilder();Position++;while(true){if(Position>=_s.Length)throw Fail("Unterminated string.");char c=_s[Position++];if(c=='"')return t.ToString();if(c<0x20){Position--;throw Fail("Control character in string.");}if(c!='\\'){t.Append(c);continue;}char e=Peek();Position++;switch(e){case '"':case '\\':case '/':t.Append(e);break;case 'b':t.Append('\b');break;case 'f':t.Append('\f');break;case 'n':t.Append('\n');break;case 'r':t.Append('\r');break;case 't':t.Append('\t');break;case 'u':if(Position+4>_s.Length||!int.TryParse(_s.Substring(Position,4),NumberStyles.AllowHexSpecifier,CultureInfo.InvariantCulture,out int code))throw Fail("Bad unicode escape.");t.Append((char)code);Position+=4;break;default:Position--;throw Fail("Bad escape.");}}}
+JsonNode Number(){int start=Position;bool integer=true;if(Peek()=='-')Position++;if(Peek()=='0')Position++;else if(Peek()>='1'&&Peek()<='9')Digits();else throw Fail("Bad number.");if(Peek()=='.'){integer=false;Position++;if(!(Peek()>='0'&&Peek()<='9'))throw Fail("Bad number.");Digits();}if(Peek()=='e'||Peek()=='E'){integer=false;Position++;if(Peek()=='+'||Peek()=='-')Position++;if(!(Peek()>='0'&&Peek()<='9'))throw Fail("Bad number.");Digits();}return JsonValue.Number(_s.Substring(start,Position-start),integer);}
+void Digits(){while(Peek()>='0'&&Peek()<='9')Position++;}}}}

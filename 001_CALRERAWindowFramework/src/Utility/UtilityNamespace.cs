@@ -1,0 +1,3 @@
+namespace CALRERA.WindowFramework.Utility
+{
+}
