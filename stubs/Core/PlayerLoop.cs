@@ -56,7 +56,14 @@ namespace UnityEngine
             Coroutines.RemoveAll(c => c.done);
             foreach (var updater in UiUpdaters.ToList())
             {
-                updater();
+                try
+                {
+                    updater();
+                }
+                catch (Exception e)
+                {
+                    Debug.LogError(e);
+                }
             }
             Context.RunPosted();
             var doomed = PendingDestroy.ToList();

@@ -13,6 +13,7 @@ namespace UnityEngine
         static readonly (Type type, string[] extensions, Func<string, Object> load)[] Kinds =
         {
             (typeof(StyleSheet), new[] { ".uss" }, file => StyleSheet.FromFile(file)),
+            (typeof(ThemeStyleSheet), new[] { ".tss" }, file => StyleSheet.FromFile(file)),
             (typeof(VisualTreeAsset), new[] { ".uxml" }, file => VisualTreeAsset.FromFile(file)),
             (typeof(Texture2D), new[] { ".png", ".jpg", ".jpeg" }, LoadTexture),
             (typeof(TextAsset), new[] { ".txt", ".json", ".bytes" }, file => new TextAsset(File.ReadAllBytes(file))),

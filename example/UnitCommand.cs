@@ -1,0 +1,53 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using CALRERA.WindowFramework.VisualScripting;
+using Unity.VisualScripting;
+
+namespace CALRERA.WindowFramework.Example
+{
+    /// <summary>
+    /// The example's unit command: defines a Visual Scripting unit of the project by type name,
+    /// gives its inputs values (PORT=VALUE, "_" for a space in the port name; a window input takes
+    /// a window's title or name), runs its Enter input and prints the output reached and every
+    /// value output.
+    /// </summary>
+    public static class UnitCommand
+    {
+        public static string Run(DemoScene scene, string typeName, string[] ports)
+        {
+            var type = typeof(WindowScriptingBridge).Assembly.GetTypes()
+                .FirstOrDefault(t => t.Name == typeName && typeof(Unit).IsAssignableFrom(t))
+                ?? throw new ArgumentException("no unit " + typeName);
+            var unit = StandInGraphRunner.Define(type);
+            var inputs = new Dictionary<string, object>();
+            foreach (var port in ports)
+            {
+                var pair = port.Split('=', 2);
+                string key = pair[0].Replace('_', ' ');
+                object value = pair.Length > 1 ? pair[1] : "";
+                if (unit.valueInputs[key].type == typeof(WindowFrame)) value = FindWindow((string)value);
+                inputs[key] = value;
+            }
+            var fired = StandInGraphRunner.Run(unit, scene.ScriptingHost, unit.controlInputs.Contains("Enter") ? "Enter" : null, inputs);
+            UnityEngine.StandInPlayerLoop.Frame();
+            var text = new StringBuilder();
+            text.Append("fired: ").Append(fired.output?.key ?? "none").Append('\n');
+            foreach (var value in fired.values)
+                text.Append(value.Key).Append(" = ").Append(Describe(value.Value)).Append('\n');
+            return text.ToString();
+        }
+
+        private static WindowFrame FindWindow(string titleOrName)
+            => WindowFrameController.Instance?.ActiveWindowFrames.FirstOrDefault(w => w.Title == titleOrName || w.name == titleOrName);
+
+        private static string Describe(object value) => value switch
+        {
+            null => "null",
+            WindowFrame window => "window '" + window.Title + "'",
+            UnityEngine.UIElements.VisualElement element => element.GetType().Name + " #" + element.name,
+            _ => Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture),
+        };
+    }
+}
