@@ -2,7 +2,9 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
+using Unity.VisualScripting;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -22,6 +24,9 @@ namespace CALRERA.WindowFramework.Example
         {
             _scene = scene;
             _output = output;
+            // What a graph's Custom Event units on the scripting host would receive.
+            EventBus.Register<CustomEventArgs>(new EventHook(EventHooks.Custom, scene.ScriptingHost),
+                e => _output.WriteLine("custom event: " + e.name + "(" + string.Join(", ", e.arguments.Select(a => a ?? "null")) + ")"));
         }
 
         private IPanel Panel => _scene.Panel;
@@ -31,6 +36,7 @@ namespace CALRERA.WindowFramework.Example
         {
             var words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0 || words[0].StartsWith("#", StringComparison.Ordinal)) return true;
+            var logged = StandInGraphRunner.Log.Count;
             try
             {
                 switch (words[0].ToLowerInvariant())
@@ -56,6 +62,7 @@ namespace CALRERA.WindowFramework.Example
             {
                 _output.WriteLine("error: " + e.Message);
             }
+            if (!words[0].Equals("unit", StringComparison.OrdinalIgnoreCase)) _output.Write(UnitCommand.Events(logged, null));
             return true;
         }
 
@@ -66,13 +73,15 @@ namespace CALRERA.WindowFramework.Example
 
         /// <summary>
         /// The first displayed element by name, or by class with a leading dot; "#name" is a
-        /// name too.
+        /// name too; "NAME@N" is the Nth displayed one (from 1).
         /// </summary>
         public VisualElement Find(string selector)
         {
-            var element = selector.StartsWith(".", StringComparison.Ordinal)
-                ? _scene.Root.panel.visualTree.Query(className: selector.Substring(1)).Where(Shown).First()
-                : _scene.Root.panel.visualTree.Query(selector.TrimStart('#')).Where(Shown).First();
+            int at = selector.LastIndexOf('@'), index = at > 0 ? int.Parse(selector.Substring(at + 1), CultureInfo.InvariantCulture) - 1 : 0;
+            var name = at > 0 ? selector.Substring(0, at) : selector;
+            var element = name.StartsWith(".", StringComparison.Ordinal)
+                ? _scene.Root.panel.visualTree.Query(className: name.Substring(1)).Where(Shown).AtIndex(index)
+                : _scene.Root.panel.visualTree.Query(name.TrimStart('#')).Where(Shown).AtIndex(index);
             return element ?? throw new ArgumentException("no element " + selector);
         }
 
@@ -147,13 +156,31 @@ namespace CALRERA.WindowFramework.Example
             StandInPlayerLoop.Frame();
         }
 
-        public void Wait(float seconds) => StandInPlayerLoop.RunFor(seconds);
+        /// <summary>
+        /// Runs frames for that long, and for at least as many frames as a 60 fps player would,
+        /// so a slow machine still lets the framework's short scheduled steps run.
+        /// </summary>
+        public void Wait(float seconds)
+        {
+            int frames = Time.frameCount + (int)(seconds * 60);
+            StandInPlayerLoop.RunFor(seconds);
+            while (Time.frameCount < frames) StandInPlayerLoop.Frame();
+        }
 
         public void Send(string objectName, string method, string argument)
         {
             if (!_scene.Objects.TryGetValue(objectName, out var target)) throw new ArgumentException("no object " + objectName);
-            if (argument == null) target.SendMessage(method);
-            else target.SendMessage(method, argument);
+            // SendMessage (as in Unity) reaches no method with more parameters than the value it
+            // passes, so the named public method is called directly, defaults filling the rest.
+            var args = argument == null ? Array.Empty<object>() : new object[] { argument };
+            var call = target.GetComponents<MonoBehaviour>()
+                .SelectMany(c => c.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public).Select(m => (c, m)))
+                .FirstOrDefault(x => x.m.Name == method && x.m.GetParameters().Count(p => !p.IsOptional) <= args.Length && x.m.GetParameters().Length >= args.Length);
+            if (call.m == null) throw new MissingMethodException(objectName + " has no public " + method + " taking " + args.Length + " argument(s)");
+            var values = call.m.GetParameters().Select((p, i) => i >= args.Length ? p.DefaultValue
+                : p.ParameterType.IsInstanceOfType(args[i]) ? args[i] : Convert.ChangeType(args[i], p.ParameterType, CultureInfo.InvariantCulture)).ToArray();
+            try { call.m.Invoke(call.c, values); }
+            catch (TargetInvocationException e) { Debug.LogError(e.InnerException); }
             StandInPlayerLoop.Frame();
         }
 

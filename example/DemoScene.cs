@@ -33,11 +33,16 @@ namespace CALRERA.WindowFramework.Example
 
         /// <summary>
         /// Builds the scene and runs its first frame, so every Start has run when this returns.
+        /// A host's set-up that must come before the objects wake (such as theme extensions for
+        /// the controller) goes in beforeStart.
         /// </summary>
-        public static DemoScene Build(bool telemetry = false, bool playerThemes = true)
+        public static DemoScene Build(bool telemetry = false, bool playerThemes = true, System.Action<DemoScene> beforeStart = null)
         {
             var scene = new DemoScene();
             scene.ThemeData = CreateThemeData(playerThemes);
+            // The built Addressables catalog of this run: the theme data the scene uses, by label.
+            UnityEngine.AddressableAssets.Addressables.StandInCatalog.Clear();
+            UnityEngine.AddressableAssets.Addressables.StandInCatalog.Register("ACTIVE_THEME_DATA", scene.ThemeData);
 
             var host = new GameObject("WindowFramework");
             host.SetActive(false);
@@ -57,6 +62,7 @@ namespace CALRERA.WindowFramework.Example
 
             scene.Objects[host.name] = host;
             scene.Objects[scripting.name] = scripting;
+            beforeStart?.Invoke(scene);
             host.SetActive(true);
             scripting.SetActive(true);
             StandInPlayerLoop.Frame();
@@ -94,7 +100,8 @@ namespace CALRERA.WindowFramework.Example
 
         /// <summary>
         /// What the editor tool does for each built-in theme: reads every catalog token from a scope
-        /// that carries the theme, attached to a panel of its own.
+        /// that carries the theme, attached to a panel of its own. The shipped themes name no font,
+        /// so they record the panel's default font.
         /// </summary>
         public static PreparedThemeSnapshot Prepare(ThemeStyleSheet sheet, StyleSheet shared)
         {
@@ -103,7 +110,7 @@ namespace CALRERA.WindowFramework.Example
             if (shared != null) scope.styleSheets.Add(shared);
             scope.styleSheets.Add(sheet);
             document.rootVisualElement.Add(scope);
-            var snapshot = new PreparedThemeSnapshot(sheet, scope, developerDefinitions: DemoDefinitions.All());
+            var snapshot = new PreparedThemeSnapshot(sheet, scope, fontId: "panel-default", developerDefinitions: DemoDefinitions.All());
             Object.DestroyImmediate(document.gameObject);
             return snapshot;
         }

@@ -31,8 +31,9 @@ namespace CALRERA.WindowFramework.Example
             {
                 if (!commands.Execute(line)) break;
             }
-            // Unity writes PlayerPrefs to disk when the player quits.
+            // Unity writes PlayerPrefs to disk when the player quits, then destroys the scene's objects.
             PlayerPrefs.Save();
+            StandInPlayerLoop.Reset();
             return 0;
         }
     }

@@ -548,6 +548,9 @@ namespace CALRERA.WindowFramework
                             nextInner.TabElement.RemoveFromHierarchy();
                             if (nextInner.SourceWindow != null)
                             {
+                                // The tab's content lives in this frame's wrapper; it goes back to its window before re-docking.
+                                nextInner.Content?.RemoveFromHierarchy();
+                                while (nextInner.Content != null && nextInner.Content.childCount > 0) nextInner.SourceWindow.Content.Add(nextInner.Content[0]);
                                 nextHost.DockTab(nextInner.SourceWindow);
                             }
                         }
@@ -1726,7 +1729,8 @@ namespace CALRERA.WindowFramework
                 windowType = GetType().ToString(),
                 location = new Vector2(resolvedStyle.left, resolvedStyle.top),
                 size = new Vector2(resolvedStyle.width, resolvedStyle.height),
-                opacity = style.opacity.value,
+                // The shown opacity; the inline value reads 0 when none was ever set.
+                opacity = resolvedStyle.opacity,
                 visible = visible,
                 locked = Locked,
                 wasOpen = isOpen && visible,
@@ -2126,7 +2130,6 @@ namespace CALRERA.WindowFramework
                     WindowFrameTelemetry.LogStartup("STARTUP_WINDOW_IMMEDIATE_GEOMETRY_READY",
                         name, startedAt);
             });
-            OnWindowFrameAdded?.Invoke(this);
             RegisterCallback<DetachFromPanelEvent>(OnDetachFromPanel, TrickleDown.NoTrickleDown);
             RegisterCallback<AttachToPanelEvent>(OnAttachToPanel, TrickleDown.NoTrickleDown);
 
@@ -2203,6 +2206,7 @@ namespace CALRERA.WindowFramework
         void OnAttachToPanel(AttachToPanelEvent evt)
         {
             if (evt.target != this) return;
+            OnWindowFrameAdded?.Invoke(this);
             // Unsubscribing first keeps a reattached window from receiving each theme change
             // twice.
             WindowFrameController.OnThemeChanged -= ApplyControllerTheme;
@@ -2295,6 +2299,8 @@ namespace CALRERA.WindowFramework
             // records it as not open.
             UnregisterCallbacks();
             RemoveFromHierarchy();
+            // OnDetachFromPanel was unregistered above, so the removal is announced here.
+            OnWindowFrameRemoved?.Invoke(this);
             SaveWindowData(false);
             WindowFrameController.Instance.SetActiveWindow(null);
         }

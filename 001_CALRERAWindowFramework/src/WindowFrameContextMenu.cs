@@ -316,6 +316,11 @@ namespace CALRERA.WindowFramework
                 }
 
                 FadeIn();
+                // Above a window that the opening click brought to front after Show. Navigation
+                // events go to the focused element, so the menu takes focus for its cancel handler.
+                BringToFront();
+                focusable = true;
+                Focus();
 
                 WindowFrameTelemetry.LogContextMenu(
                     "CONTEXT_SHOW",

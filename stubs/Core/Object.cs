@@ -126,6 +126,8 @@ namespace UnityEngine
 
         public T GetComponent<T>() where T : class => GetComponent(typeof(T)) as T;
 
+        public T[] GetComponents<T>() where T : class => components.Where(c => !c.destroyed).OfType<T>().ToArray();
+
         public Component GetComponent(Type type) =>
             components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
 

@@ -277,7 +277,7 @@ namespace UnityEngine.UIElements
                 {
                     foreach (var it in ln) it.main = Math.Min(it.maxMain, it.main + free * it.v.grow / grow);
                 }
-                else if (free < 0 && !v.wrap && weight > 0)
+                else if (free < 0 && weight > 0)
                 {
                     foreach (var it in ln) it.main = Math.Max(it.minMain, it.main + free * it.v.shrink * it.main / weight);
                 }

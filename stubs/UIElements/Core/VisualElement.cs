@@ -218,7 +218,8 @@ namespace UnityEngine.UIElements
             {
                 var child = m_Owner.m_Children[index];
                 if (child.m_Panel != null) child.SetPanel(null);
-                m_Owner.m_Children.RemoveAt(index);
+                // Detach callbacks may reorder the siblings (BringToFront), so the child is found again.
+                m_Owner.m_Children.Remove(child);
                 child.m_HierarchyParent = null;
                 child.m_LogicalParent = null;
                 child.InvalidateStyle(true, true);

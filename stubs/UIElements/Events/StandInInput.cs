@@ -133,6 +133,9 @@ namespace UnityEngine.UIElements
             {
                 return;
             }
+            // A capture taken during the pointer event applies to the mouse event that follows it.
+            captured = Capturing(panel, PointerId.mousePointerId);
+            target = captured ?? hit;
             var mouseEvent = Mouse(MouseDownEvent.GetPooled(), state, position, button);
             Send(mouseEvent, target, captured != null);
             if (!mouseEvent.defaultPrevented)
