@@ -48,20 +48,15 @@ namespace WindowFramework.Tests
         public void ContextMenuFormSetsHowLongALeftMenuLingers()
         {
             OpenSettings();
+            Run("click windowFrameOptionsMenu right", "hover ContextMenuItem", "move 100 100", "wait 0.2");
+            Assert.NotNull(Scene.Root.Q("ContextMenu"));
+
             Run("type ContextMenuFadeDelaySlider 0");
             Input.Drag(Find("ContextMenuFadeTimeSlider").Q("unity-dragger"), -200, 0);
             Assert.Equal(0f, PlayerPrefs.GetFloat("WFW_CONTEXTMENU_FADEDELAY", -1));
             Assert.Equal(0f, PlayerPrefs.GetFloat("WFW_CONTEXTMENU_FADETIME", -1));
-
-            var menu = new WindowFrameContextMenu();
-            var config = new ContextMenuConfig();
-            config.Items.Add(new ContextMenuItem("Item", () => { }));
-            menu.Show(new Vector2(200, 200), config, Scene.Root, () => { });
-            Run("wait 0.1");
-            Input.Hover(menu.Q<Label>());
-            Input.Move(new Vector2(1600, 100));
-            Run("wait 0.1");
-            Assert.Null(menu.panel);
+            Run("wait 0.6", "click windowFrameOptionsMenu right", "hover ContextMenuItem", "move 100 100", "wait 0.1");
+            Assert.Null(Scene.Root.Q("ContextMenu"));
         }
 
         [Fact]

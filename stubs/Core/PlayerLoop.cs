@@ -17,7 +17,7 @@ namespace UnityEngine
         internal static readonly List<Object> Objects = new List<Object>();
         internal static readonly List<Coroutine> Coroutines = new List<Coroutine>();
         internal static readonly List<Object> PendingDestroy = new List<Object>();
-        static readonly MainThreadContext Context = new MainThreadContext();
+        static MainThreadContext Context = new MainThreadContext();
 
         // The thread that makes the first object (the one building the scene) gets the context
         // at once, so awaits made before the first frame resume on it too.
@@ -105,7 +105,8 @@ namespace UnityEngine
             PendingDestroy.Clear();
             Coroutines.Clear();
             UiUpdaters.Clear();
-            Context.Clear();
+            // Continuations still pending from the old scene post to the old context, which never runs again.
+            Context = new MainThreadContext();
             Time.Reset();
             PlayerPrefs.Forget();
             Resources.Clear();
@@ -143,8 +144,6 @@ namespace UnityEngine
                     }
                 }
             }
-
-            internal void Clear() => _posted.Clear();
         }
     }
 
