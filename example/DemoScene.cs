@@ -42,7 +42,7 @@ namespace CALRERA.WindowFramework.Example
             scene.ThemeData = CreateThemeData(playerThemes);
             // The built Addressables catalog of this run: the theme data the scene uses, by label.
             UnityEngine.AddressableAssets.Addressables.StandInCatalog.Clear();
-            UnityEngine.AddressableAssets.Addressables.StandInCatalog.Register("ACTIVE_THEME_DATA", scene.ThemeData);
+            UnityEngine.AddressableAssets.Addressables.StandInCatalog.Register(WindowFrameworkConstants.AddressablesActiveThemeLabel, scene.ThemeData);
 
             var host = new GameObject("WindowFramework");
             host.SetActive(false);
