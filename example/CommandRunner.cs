@@ -150,7 +150,8 @@ namespace CALRERA.WindowFramework.Example
 
         public void Type(string name, string text)
         {
-            var field = Find(name) as TextField ?? Find(name).Q<TextField>() ?? throw new ArgumentException(name + " is not a text field");
+            // The query includes the element itself, so a text field found by name is its own match.
+            var field = Find(name).Q<TextField>() ?? throw new ArgumentException(name + " is not a text field");
             field.Focus();
             field.value = text;
             StandInPlayerLoop.Frame();

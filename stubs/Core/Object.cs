@@ -98,8 +98,6 @@ namespace UnityEngine
             this.name = name;
         }
 
-        public bool activeSelf => _activeSelf;
-
         // No transform hierarchy here: every GameObject is a root.
         public bool activeInHierarchy => _activeSelf && !destroyed;
 
@@ -163,33 +161,6 @@ namespace UnityEngine
 
         // Calls the named method on every MonoBehaviour of this object, with the value when the
         // method takes one parameter.
-        public void SendMessage(string methodName, object value = null)
-        {
-            bool received = false;
-            foreach (var behaviour in components.OfType<MonoBehaviour>().ToList())
-            {
-                for (Type t = behaviour.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-                {
-                    var method = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                        .FirstOrDefault(m => m.Name == methodName && Accepts(m.GetParameters(), value));
-                    if (method != null)
-                    {
-                        received = true;
-                        MonoBehaviour.Call(behaviour, method, method.GetParameters().Length == 0 ? null : new[] { value });
-                        break;
-                    }
-                }
-            }
-            if (!received)
-            {
-                Debug.LogError($"SendMessage {methodName} has no receiver!");
-            }
-        }
-
-        static bool Accepts(ParameterInfo[] parameters, object value) =>
-            parameters.Length == 0 || (parameters.Length == 1 &&
-                (value == null ? !parameters[0].ParameterType.IsValueType : parameters[0].ParameterType.IsInstanceOfType(value)));
-
         // Every OnDisable first, then every OnDestroy.
         internal override void DestroyNow()
         {

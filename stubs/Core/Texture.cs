@@ -46,27 +46,6 @@ namespace UnityEngine
             Allocate(width, height);
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            x = Math.Clamp(x, 0, width - 1);
-            y = Math.Clamp(y, 0, height - 1);
-            int i = (y * width + x) * 4;
-            return new Color(pixels[i] / 255f, pixels[i + 1] / 255f, pixels[i + 2] / 255f, pixels[i + 3] / 255f);
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x < 0 || y < 0 || x >= width || y >= height)
-            {
-                return;
-            }
-            int i = (y * width + x) * 4;
-            pixels[i] = Color.ToByte(color.r);
-            pixels[i + 1] = Color.ToByte(color.g);
-            pixels[i + 2] = Color.ToByte(color.b);
-            pixels[i + 3] = Color.ToByte(color.a);
-        }
-
         // Copies a rectangle of RenderTexture.active to (destX, destY) of this texture.
         public void ReadPixels(Rect source, int destX, int destY)
         {
