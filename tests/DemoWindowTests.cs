@@ -67,12 +67,12 @@ namespace WindowFramework.Tests
             Assert.StartsWith("[SetDefaultThemeUnit]", LogLine);
 
             var hotbar = Window<ToolbarWindowExample>();
-            // A frame counts as shown only once its display was set inline, so the first toggle shows.
-            Run("click VsToggleDemoWindowBtn", "wait 0.1");
-            Assert.EndsWith("'Toolbar Example with locking and positioning' (Now: Visible)", LogLine);
+            // A frame that is open and laid out counts as shown, so the first toggle hides it.
             Run("click VsToggleDemoWindowBtn", "wait 0.1");
             Assert.Equal(DisplayStyle.None, hotbar.resolvedStyle.display);
-            Assert.EndsWith("(Now: Hidden)", LogLine);
+            Assert.EndsWith("'Toolbar Example with locking and positioning' (Now: Hidden)", LogLine);
+            Run("click VsToggleDemoWindowBtn", "wait 0.1");
+            Assert.EndsWith("(Now: Visible)", LogLine);
 
             Run("click VsTriggerContextBtn", "wait 0.2");
             Assert.Equal("Visual Scripting Menu", ((Label)Find("ContextMenuTitleLabel")).text);

@@ -137,6 +137,29 @@ namespace WindowFramework.Tests
         }
 
         [Fact]
+        public void ResetSettingsShowsTheDefaultsInTheOpenForms()
+        {
+            OpenSettings();
+            Run("click TooltipsEnabledToggle", "type ContextMenuFadeDelaySlider 3", "type SnapDistanceSlider 10");
+            Press("Reset Settings");
+            Assert.True(Field<SlideToggleControl>("TooltipsEnabledToggle").value);
+            Assert.Equal(0.75f, Field<Slider>("ContextMenuFadeDelaySlider").value);
+            Assert.Equal(5f, Field<Slider>("SnapDistanceSlider").value);
+        }
+
+        [Fact]
+        public void TooltipsTurnedBackOnShowOnElementsOpenedWhileOff()
+        {
+            Start();
+            PlayerPrefs.SetString("WFW_TOOLTIPS_ENABLED", "False");
+            PlayerPrefs.SetFloat("WFW_TOOLTIP_SHOWDELAY", 0.1f);
+            Restart();
+            Run("click HotbarSettings", "wait 0.2", "click TooltipsEnabledToggle", "hover HotbarHelp", "wait 0.3");
+            Assert.True(WindowFrameController.WindowFrameTooltip.IsOpen);
+            Assert.Equal("Open the Help Window", WindowFrameController.WindowFrameTooltip.Q<Label>().text);
+        }
+
+        [Fact]
         public void ClearPrefsClosesWindowsAndDropsTheirRecords()
         {
             Start();

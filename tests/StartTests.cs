@@ -65,8 +65,8 @@ namespace WindowFramework.Tests
             Assert.True(settings.Active);
             Assert.True(Scene.Root.IndexOf(settings) > Scene.Root.IndexOf(help));
 
-            // The help window shows past the settings window's left edge.
-            Input.Press(new Vector2(help.worldBound.x + 20, help.worldBound.center.y), 0);
+            // The help window shows past the settings window's left edge, below its menu.
+            Input.Press(new Vector2(help.worldBound.x + 20, help.worldBound.yMax - 50), 0);
             Input.Release(0);
             Input.Wait(0.2f);
             Assert.True(help.Active);

@@ -39,7 +39,11 @@ namespace WindowFramework.Tests
             Start();
             var inventory = DockInventoryIntoHelp();
             Assert.Null(inventory.panel);
-            Assert.Equal(2, Help.Query("windowTabItem").ToList().Count);
+            var tabs = Help.Query("windowTabItem").ToList();
+            Assert.Equal(2, tabs.Count);
+            // Tabs stand in a row, each close button beside its label.
+            Assert.Equal((tabs[0].worldBound.y, tabs[0].worldBound.xMax), (tabs[1].worldBound.y, tabs[1].worldBound.x));
+            Assert.Equal(tabs[0].Q<Label>().worldBound.xMax, tabs[0].Q<Button>().worldBound.x);
             Assert.Equal("Window Title", Help.Q<Label>("windowFrameTitle").text);
             Assert.Equal(30, Slots(Help));
 

@@ -41,6 +41,60 @@ namespace WindowFramework.Tests
             Assert.True(Carries(Window<ToolbarWindowExample>(), Sheet(1)));
         }
 
+        static Color Token(VisualElement scope, string token)
+        {
+            Assert.True(scope.customStyle.TryGetValue(new CustomStyleProperty<Color>(token), out var color), token);
+            return color;
+        }
+
+        // Background, text, border and icon tint of each element: what the user sees of a theme.
+        static string[] Look(IEnumerable<VisualElement> elements) => elements.Select(e => string.Join(" ", e.name,
+            e.resolvedStyle.backgroundColor, e.resolvedStyle.color, e.resolvedStyle.borderLeftColor, e.resolvedStyle.borderLeftWidth,
+            e.resolvedStyle.unityBackgroundImageTintColor, e.resolvedStyle.minHeight.value)).ToArray();
+
+        [Fact]
+        public void BuiltInThemesStyleTheWindowsFromTheirTokens()
+        {
+            Start();
+            Run("click HotbarSettings", "wait 0.2");
+            var settings = Window<WindowFrameSettingsView>();
+            var header = settings.Q("windowFrameHeader");
+            var seen = new HashSet<Color>();
+            foreach (var button in new[] { "@2", "@3", "@1" })
+            {
+                Run("click ThemeSettingsFormLineItemSetActiveButton" + button, "wait 0.1");
+                Assert.Equal(Token(settings, "--wfw-surface-background"), settings.resolvedStyle.backgroundColor);
+                Assert.Equal(Token(settings, "--wfw-surface-header"), header.resolvedStyle.backgroundColor);
+                Assert.Equal(Token(settings, "--wfw-text-primary"), settings.Q<Label>("windowFrameTitle").resolvedStyle.color);
+                Assert.Equal(28, header.layout.height);
+                seen.Add(settings.resolvedStyle.backgroundColor);
+            }
+            Assert.Equal(3, seen.Count);
+        }
+
+        [Fact]
+        public void AnEditableCopyLooksLikeTheThemeItCopies()
+        {
+            Start();
+            Run("click HotbarSettings", "wait 0.2");
+            var settings = Window<WindowFrameSettingsView>();
+            var list = settings.Q("ThemesList");
+            var elements = settings.Query<VisualElement>().Where(e => e != list && !list.Contains(e)).ToList();
+            var builtIn = Look(elements);
+            Run("click CreateEditablePlayerThemeCopy", "wait 0.1", "click ConfirmPlayerThemeCopy", "wait 0.3");
+            Assert.StartsWith("player-", Scene.ThemeData.PlayerThemes.ActiveId);
+            Assert.Equal(StyleKeyword.Undefined, settings.style.backgroundColor.keyword);
+            Assert.Equal(builtIn, Look(elements));
+        }
+
+        [Fact]
+        public void PlayerThemeActionsAreHiddenWhenPlayerThemesAreOff()
+        {
+            Start(playerThemes: false);
+            Run("click HotbarSettings", "wait 0.2");
+            Assert.Equal(DisplayStyle.None, Scene.Root.Q("PlayerThemeActions").resolvedStyle.display);
+        }
+
         [Theory]
         [InlineData(ThemeApplyMethods.ParentPanel)]
         [InlineData(ThemeApplyMethods.AllPanels)]

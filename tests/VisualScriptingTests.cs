@@ -61,6 +61,16 @@ namespace WindowFramework.Tests
         }
 
         [Fact]
+        public void ToggleHidesAFreshlyOpenedWindow()
+        {
+            OpenWindows();
+            Run("send VisualScriptingDemo DemoToggleWindow Window Title");
+            Assert.False(Window<InventoryWindowExample>().visible);
+            Assert.Contains("Is Visible = False", Cmd("unit ToggleWindowUnit Window_Name=" + Help));
+            Assert.False(Window<UXMLBasedDemoWindow>().visible);
+        }
+
+        [Fact]
         public void WindowUnitsReportNotFoundAndCloseHonoursForceAll()
         {
             OpenWindows();

@@ -143,5 +143,16 @@ namespace WindowFramework.Tests
             Menu("Close");
             Assert.Null(settings.panel);
         }
+
+        [Fact]
+        public void RestoreGivesBackTheSizeFromTheStylesheet()
+        {
+            Start();
+            Run("click HotbarDemo", "wait 0.3");
+            var inventory = Window<InventoryWindowExample>();
+            Menu("Fullscreen");
+            Menu("Restore");
+            Assert.Equal(new Vector2(400, 320), inventory.worldBound.size);
+        }
     }
 }

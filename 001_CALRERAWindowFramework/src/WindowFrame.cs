@@ -2027,8 +2027,8 @@ namespace CALRERA.WindowFramework
             if (value)
             {
                 // Store original layout
-                _origWidth = style.width.value.value;
-                _origHeight = style.height.value.value;
+                _origWidth = style.width.value.value > 0 ? style.width.value.value : resolvedStyle.width;
+                _origHeight = style.height.value.value > 0 ? style.height.value.value : resolvedStyle.height;
                 _origX = style.left.value.value;
                 _origY = style.top.value.value;
                 _origAllowResize = AllowResize;

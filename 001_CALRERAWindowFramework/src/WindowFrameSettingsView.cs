@@ -41,8 +41,15 @@ namespace CALRERA.WindowFramework
         private VisualElement CreateFooter()
         {
             VisualElement container = new();
-            // The controller is looked up when clicked, not at construction.
-            Button resetButton = new(() => WindowFrameController.Instance.ResetSettings())
+            // The controller is looked up when clicked, not at construction. The forms shown are
+            // then brought up to date with the reset values.
+            Button resetButton = new(() =>
+            {
+                WindowFrameController.Instance.ResetSettings();
+                WindowFrameController.Instance.RootElement.Q<TooltipSettingsFormElement>().ResetToDefaults();
+                WindowFrameController.Instance.RootElement.Q<ContextMenuSettingsFormElement>().ResetToDefaults();
+                WindowFrameController.Instance.RootElement.Q<WindowBehaviorSettingsFormElement>().SyncUIFromPreferences();
+            })
             {
                 text = "Reset Settings",
                 style = { flexGrow = 1 },

@@ -329,7 +329,7 @@ namespace CALRERA.WindowFramework.Demo
                     {
                         // Hides only when the frame is both visible and laid out. Any other
                         // combination counts as hidden and calls Show.
-                        if (secondaryWindow.visible && secondaryWindow.style.display == DisplayStyle.Flex)
+                        if (secondaryWindow.visible && secondaryWindow.resolvedStyle.display == DisplayStyle.Flex)
                         {
                             secondaryWindow.Hide();
                         }

@@ -129,7 +129,7 @@ namespace CALRERA.WindowFramework.VisualScripting
             {
                 // A window counts as shown only when it is both visible and has display Flex. A
                 // visible window with display None is therefore shown, not hidden.
-                if (window.visible && window.style.display == DisplayStyle.Flex) window.Hide();
+                if (window.visible && window.resolvedStyle.display == DisplayStyle.Flex) window.Hide();
                 else window.Show();
             }
         }
@@ -336,7 +336,7 @@ namespace CALRERA.WindowFramework.VisualScripting
             {
                 // This uses the same visibility rule as the bridge's ToggleWindow: both visible
                 // and display Flex count as shown.
-                if (window.visible && window.style.display == DisplayStyle.Flex)
+                if (window.visible && window.resolvedStyle.display == DisplayStyle.Flex)
                 {
                     window.Hide();
                     _cachedVisible = false;

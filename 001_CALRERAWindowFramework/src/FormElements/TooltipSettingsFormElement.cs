@@ -314,6 +314,8 @@ namespace CALRERA.WindowFramework.FormElements
             // a value is saved under one key and read under another. No handler calls
             // PlayerPrefs.Save, so edits reach disk when Unity next saves prefs, such as on quit.
             PlayerPrefs.SetString("WFW_TOOLTIPS_ENABLED", evt.newValue.ToString());
+            // Elements shown while tooltips were off get their tooltips now.
+            if (evt.newValue) WindowFrameController.ApplyTooltips();
         }
 
         private void OnTooltipFadeDurationChanged(ChangeEvent<float> evt)

@@ -98,7 +98,7 @@ namespace CALRERA.WindowFramework.FormElements
         /// raises ChangeEvents that write the same values straight back into PlayerPrefs. The
         /// remove-then-add pairing keeps each handler registered once.
         /// </summary>
-        private void SyncUIFromPreferences()
+        public void SyncUIFromPreferences()
         {
             UnregisterCallbacks();
             // These null guards cover a call made before CreateFormElement has assigned the

@@ -1,5 +1,6 @@
 // Stand-in for Unity: ScrollView (viewport, content container, scrollers) and Scroller.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
 {
@@ -131,12 +132,13 @@ namespace UnityEngine.UIElements
             slider.AddToClassList("unity-scroller__slider");
             slider.style.flexGrow = 1;
             slider.RegisterValueChangedCallback(evt => valueChanged?.Invoke(evt.newValue));
-            lowButton = MakeButton("unity-low-button", "unity-scroller__low-button", -ButtonStep);
-            highButton = MakeButton("unity-high-button", "unity-scroller__high-button", ButtonStep);
-            if (vertical)
-                style.minWidth = Thickness;
-            else
-                style.minHeight = Thickness;
+            // As Unity's default theme does, the arrow buttons sit over the ends and the slider's
+            // margins leave room for them.
+            string start = vertical ? "top" : "left", end = vertical ? "bottom" : "right";
+            slider.unityDefaults = new Dictionary<string, object> { ["margin-" + start] = new StyleLength(Thickness), ["margin-" + end] = new StyleLength(Thickness) };
+            lowButton = MakeButton("unity-low-button", "unity-scroller__low-button", -ButtonStep, start);
+            highButton = MakeButton("unity-high-button", "unity-scroller__high-button", ButtonStep, end);
+            unityDefaults = new Dictionary<string, object> { [vertical ? "min-width" : "min-height"] = new StyleLength(Thickness) };
             hierarchy.Add(lowButton);
             hierarchy.Add(slider);
             hierarchy.Add(highButton);
@@ -150,12 +152,15 @@ namespace UnityEngine.UIElements
 
         public VisualElement highButton { get; }
 
-        VisualElement MakeButton(string name, string className, float step)
+        VisualElement MakeButton(string name, string className, float step, string edge)
         {
             var button = new VisualElement { name = name };
             button.AddToClassList(className);
-            button.style.minWidth = Thickness;
-            button.style.minHeight = Thickness;
+            button.unityDefaults = new Dictionary<string, object>
+            {
+                ["min-width"] = new StyleLength(Thickness), ["min-height"] = new StyleLength(Thickness),
+                ["position"] = new StyleEnum<Position>(Position.Absolute), [edge] = new StyleLength(0f),
+            };
             button.AddManipulator(new Clickable(() => slider.value += step));
             return button;
         }

@@ -480,6 +480,8 @@ namespace UnityEngine.UIElements
         private List<StyleDeclaration> m_Matched;
         private ResolvedStyle m_Resolved;
         private CustomStyleAccess m_CustomStyle;
+        // What Unity's default theme gives a built-in control, below every style sheet rule.
+        internal Dictionary<string, object> unityDefaults;
         // The custom property set last announced with CustomStyleResolvedEvent.
         internal Dictionary<string, string> m_SentCustom;
 
@@ -530,6 +532,10 @@ namespace UnityEngine.UIElements
                         cs.custom[kv.Key] = Lookup(kv.Key);
                         cs.customSheet[kv.Key] = kv.Value.sheet;
                     }
+                }
+                if (unityDefaults != null)
+                {
+                    foreach (var kv in unityDefaults) cs.values[kv.Key] = kv.Value;
                 }
                 foreach (var d in m_Matched)
                 {

@@ -223,6 +223,9 @@ namespace UnityEngine.UIElements
                     case "enabled":
                         if (!e.enabledInHierarchy) return false;
                         break;
+                    case "hover":
+                        if (!e.hovered) return false;
+                        break;
                     default:
                         return false;
                 }

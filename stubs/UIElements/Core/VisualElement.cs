@@ -290,6 +290,14 @@ namespace UnityEngine.UIElements
             EnableInClassList(disabledUssClassName, !value);
         }
 
+        // The :hover state, set as the pointer enters and leaves the element.
+        private bool m_Hovered;
+        internal bool hovered
+        {
+            get => m_Hovered;
+            set { if (m_Hovered != value) { m_Hovered = value; InvalidateStyle(true, true); } }
+        }
+
         public bool visible
         {
             get => resolvedStyle.visibility == Visibility.Visible;

@@ -264,6 +264,7 @@ namespace UnityEngine.UIElements
             state.hovered = now;
             foreach (var element in before)
             {
+                if (!now.Contains(element)) element.hovered = false;
                 if (!now.Contains(element) && element.panel == panel)
                 {
                     Send(Pointer(PointerLeaveEvent.GetPooled(), state, position, -1), element, false);
@@ -274,6 +275,7 @@ namespace UnityEngine.UIElements
             {
                 if (!before.Contains(now[i]))
                 {
+                    now[i].hovered = true;
                     Send(Pointer(PointerEnterEvent.GetPooled(), state, position, -1), now[i], false);
                     Send(Mouse(MouseEnterEvent.GetPooled(), state, position, 0), now[i], false);
                 }
