@@ -108,6 +108,7 @@ namespace WindowFramework.Tests
             var tree = Scene.Panel.visualTree;
             Assert.Equal(expected, Enumerable.Range(0, tree.styleSheets.count).Select(i => tree.styleSheets[i]));
             Assert.False(Carries(Window<ToolbarWindowExample>(), Sheet(0)) || Carries(Window<ToolbarWindowExample>(), Sheet(2)));
+            Assert.Equal(Token(tree, "--wfw-surface-background"), Window<ToolbarWindowExample>().resolvedStyle.backgroundColor);
             Assert.Equal(method == ThemeApplyMethods.AllPanels, Carries(other.rootVisualElement.panel.visualTree, Sheet(2)));
             UnityEngine.Object.DestroyImmediate(other.gameObject);
         }
