@@ -207,13 +207,11 @@ namespace CALRERA.WindowFramework.Example
             if (element.resolvedStyle.display == DisplayStyle.None) text.Append(" display:none");
             if (!element.visible) text.Append(" hidden");
             if (element.resolvedStyle.opacity < 1f) text.Append(FormattableString.Invariant($" opacity:{element.resolvedStyle.opacity:0.##}"));
-            if (element.resolvedStyle.backgroundColor.a > 0) text.Append(" bg:").Append(Hex(element.resolvedStyle.backgroundColor));
-            if (element is TextElement t && !string.IsNullOrEmpty(t.text)) text.Append(" \"").Append(t.text).Append("\" color:").Append(Hex(t.resolvedStyle.color));
+            if (element.resolvedStyle.backgroundColor.a > 0) text.Append(" bg:#").Append(ColorUtility.ToHtmlStringRGBA(element.resolvedStyle.backgroundColor));
+            if (element is TextElement t && !string.IsNullOrEmpty(t.text)) text.Append(" \"").Append(t.text).Append("\" color:#").Append(ColorUtility.ToHtmlStringRGBA(t.resolvedStyle.color));
             text.Append('\n');
             if (element.resolvedStyle.display == DisplayStyle.None) return;
             foreach (var child in element.hierarchy.Children()) Write(child, depth + 1, text);
         }
-
-        private static string Hex(Color c) => "#" + string.Concat(new[] { c.r, c.g, c.b, c.a }.Select(v => Mathf.RoundToInt(v * 255).ToString("X2")));
     }
 }

@@ -45,10 +45,11 @@ namespace CALRERA.WindowFramework
             // then brought up to date with the reset values.
             Button resetButton = new(() =>
             {
+                var root = WindowFrameController.Instance.RootElement;
                 WindowFrameController.Instance.ResetSettings();
-                WindowFrameController.Instance.RootElement.Q<TooltipSettingsFormElement>().ResetToDefaults();
-                WindowFrameController.Instance.RootElement.Q<ContextMenuSettingsFormElement>().ResetToDefaults();
-                WindowFrameController.Instance.RootElement.Q<WindowBehaviorSettingsFormElement>().SyncUIFromPreferences();
+                root.Q<TooltipSettingsFormElement>().ResetToDefaults();
+                root.Q<ContextMenuSettingsFormElement>().ResetToDefaults();
+                root.Q<WindowBehaviorSettingsFormElement>().SyncUIFromPreferences();
             })
             {
                 text = "Reset Settings",

@@ -264,8 +264,9 @@ namespace UnityEngine.UIElements
             state.hovered = now;
             foreach (var element in before)
             {
-                if (!now.Contains(element)) element.hovered = false;
-                if (!now.Contains(element) && element.panel == panel)
+                if (now.Contains(element)) continue;
+                element.hovered = false;
+                if (element.panel == panel)
                 {
                     Send(Pointer(PointerLeaveEvent.GetPooled(), state, position, -1), element, false);
                     Send(Mouse(MouseLeaveEvent.GetPooled(), state, position, 0), element, false);
