@@ -101,6 +101,19 @@ namespace WindowFramework.Tests
             Assert.Null(third.panel);
             Assert.Null(Controller.ActiveModalWindow);
             Assert.Null(Scene.Root.Q("WindowFrameModalBackdrop"));
+
+            // The only queued request cancelled after the modal before it closed ends the run.
+            var fourth = Dialog(out _, out _);
+            var fifth = Dialog(out _, out _);
+            Controller.ShowModal(fourth);
+            Controller.ShowModal(fifth);
+            Input.Wait(0.1f);
+            Controller.CloseActiveModal();
+            Assert.True(Controller.CancelPendingModal(fifth));
+            Input.Wait(0.1f);
+            Assert.Null(Scene.Root.Q("WindowFrameModalBackdrop"));
+            Run("click HotbarHelp", "wait 0.2");
+            Assert.NotNull(Window<CALRERA.WindowFramework.Demo.UXMLBasedDemoWindow>());
         }
 
         [Fact]

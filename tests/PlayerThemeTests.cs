@@ -108,6 +108,46 @@ namespace WindowFramework.Tests
             Assert.Equal((64f, "FF0000FF", 64f), (slot.style.width.value.value, Hex(slot), slot.worldBound.width));
         }
 
+        [Fact]
+        public void AnActiveRuleOnAnAncestorHoldsWhileAChildIsPressed()
+        {
+            Folder("Plain", """{"formatVersion":1,"id":"player-plain","name":"Plain"}""");
+            const string pressed = "#windowFrameContent:active";
+            var hotbar = DemoDefinitions.All().Single();
+            var rules = hotbar.Rules.Append(new DeveloperThemeDefinition.Rule(pressed, "background-color", "slotBorderColor", "color", "#555555FF", 0f, null, "DemoHotbar.uss", DeveloperThemeSelector.Specificity(pressed), hotbar.Rules.Count)).ToList();
+            var definition = new DeveloperThemeDefinition("example.hotbar", hotbar.Settings.ToList(), rules);
+            Scene = DemoScene.Build(beforeStart: s =>
+            {
+                foreach (var theme in s.ThemeData.Themes)
+                {
+                    var document = new GameObject("Preparation").AddComponent<UIDocument>();
+                    document.rootVisualElement.styleSheets.Add(s.ThemeData.ApplicationStyleSheets[0]);
+                    document.rootVisualElement.styleSheets.Add(theme.themeStyleSheet);
+                    theme.SetPreparedSnapshot(new PreparedThemeSnapshot(theme.themeStyleSheet, document.rootVisualElement, "panel-default", developerDefinitions: new[] { definition }));
+                    UnityEngine.Object.DestroyImmediate(document.gameObject);
+                }
+            });
+            Input = new CommandRunner(Scene, Log);
+            Assert.True(Runtime.Select("player-plain", out _));
+            Input.Wait(0.2f);
+            var content = Window<ToolbarWindowExample>().Q("windowFrameContent");
+            var before = Hex(content);
+            Run("press HotbarDemo");
+            Assert.Equal("555555FF", Hex(content));
+            Run("release");
+            Assert.Equal(before, Hex(content));
+        }
+
+        [Fact]
+        public void AnImagePastTheDecodeBudgetIsAnIssueAndTheThemeStillLoads()
+        {
+            Folder("Big", """{"formatVersion":1,"id":"player-big","name":"Big","icons":{"options":"options.png"}}""");
+            File.WriteAllBytes(Path.Combine(Root, "Big", "options.png"), new Texture2D(4100, 4100, TextureFormat.RGBA32, false).EncodeToPNG());
+            Assert.True(PlayerThemeFolder.TryLoad(Root, "Big", out var theme, out _));
+            Assert.Contains("decode budget", Assert.Single(theme.Manifest.Issues));
+            Assert.Equal(0, theme.DecodedBytes);
+        }
+
         sealed class Badge : IPlayerThemeExtension
         {
             public string Namespace => "host.badge";

@@ -42,6 +42,15 @@ namespace WindowFramework.Tests
             Assert.Equal("False", PlayerPrefs.GetString("WFW_TOOLTIPS_ENABLED"));
             Assert.Equal(0f, tooltip.resolvedStyle.opacity);
             Assert.NotEqual("Open the Help Window", tooltip.Q<Label>().text);
+
+            // Docked as a tab, the form leaves the panel and comes back, and still saves edits.
+            Run("click HotbarHelp", "wait 0.2");
+            var help = Window<UXMLBasedDemoWindow>();
+            var title = Window<WindowFrameSettingsView>().Q("windowFrameTitle");
+            Input.Drag(title, help.worldBound.x + 100 - title.worldBound.x, help.worldBound.y + 10 - title.worldBound.y);
+            Run("wait 0.1", "type TooltipShowDelaySlider 0.3");
+            Assert.Equal(2, help.NestedTabs.Count);
+            Assert.Equal(0.3f, PlayerPrefs.GetFloat("WFW_TOOLTIP_SHOWDELAY"));
         }
 
         [Fact]

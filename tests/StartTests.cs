@@ -31,6 +31,18 @@ namespace WindowFramework.Tests
             var slots = hotbar.Query(className: "demo-hotbar-slot").ToList();
             Assert.Equal(12, slots.Count);
             foreach (var slot in slots) Assert.Same(slot, StandInInput.Pick(Scene.Panel, slot.worldBound.center));
+
+            // A second controller (a scene loaded again) is destroyed and leaves the save file alone.
+            var file = Path.Combine(DataPath, "WindowFrameData.json");
+            var saved = File.ReadAllText(file);
+            var second = new GameObject("WindowFramework");
+            second.SetActive(false);
+            second.AddComponent<UIDocument>();
+            second.AddComponent<WindowFrameController>().themeData = Scene.ThemeData;
+            second.SetActive(true);
+            Input.Wait(0.1f);
+            Assert.Same(controller, WindowFrameController.Instance);
+            Assert.Equal(saved, File.ReadAllText(file));
         }
 
         [Fact]

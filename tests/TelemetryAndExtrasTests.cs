@@ -99,6 +99,12 @@ namespace WindowFramework.Tests
             icon.AddManipulator(new IconDragger(Scene.Root));
             Run("wait 0.1");
 
+            // Pressed elsewhere and released over the icon: no drop.
+            Input.Press(new Vector2(1800, 200), 0);
+            Input.Move(icon.worldBound.center);
+            Input.Release(0);
+            Assert.Equal(new Rect(810, 510, 32, 32), icon.worldBound);
+
             Input.Drag(icon, 0, -300);
             Run("wait 0.1");
             Assert.Same(shelf, icon.parent);

@@ -185,8 +185,11 @@ namespace WindowFramework.Tests
             Assert.Equal(1, index);
             StyleSheet applied = null;
             data.OnThemeChanged += (_, sheet) => applied = sheet;
+            var changed = new List<string>();
+            data.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
             data.SetTheme(5);
             Assert.Same(u, applied);
+            Assert.Equal(new[] { nameof(data.ActiveThemeIndex) }, changed);
             own.isDefault = true;
             Assert.False(data.TryGetDefaultThemeIndex(out index, out var error));
             Assert.Equal((-1, "Multiple configured default themes."), (index, error));
@@ -197,6 +200,13 @@ namespace WindowFramework.Tests
             alone.themeStyleSheet = null;
             Assert.False(data.TryGetDefaultThemeIndex(out index, out _));
             Assert.Equal(-1, index);
+
+            // An unassigned slot in the list is passed over.
+            data.Themes.Add(null);
+            data.SetAsDefaultTheme(0);
+            Assert.Equal((true, false), (own.isDefault, alone.isDefault));
+            data.CleanPlayerThemes();
+            Assert.Equal(3, data.Themes.Count);
         }
 
         [Theory]

@@ -48,6 +48,11 @@ namespace WindowFramework.Tests
             Assert.Equal("Open the Help Window", Tip.Q<Label>().text);
             Assert.Equal(slot.worldBound.yMin - 6, Tip.worldBound.yMax, 1);
             Assert.Equal(slot.worldBound.center.x + 1, Tip.worldBound.center.x, 1);
+            // Shown again for its target while closing, it stays.
+            Tip.Close();
+            Tip.Show(slot);
+            Run("wait 0.9");
+            Assert.True(Tip.IsOpen);
 
             Run("move 900 300", "wait 0.05");
             Assert.True(Tip.IsOpen);
@@ -143,7 +148,7 @@ namespace WindowFramework.Tests
         {
             StartFast();
             OpenHelpPage(1);
-            Run("click LeftClickIcon right", "wait 0.2");
+            Run("click LeftClickIcon", "wait 0.2");
             Assert.Equal("Drink Beer, Crush can on forehead", Items());
             if (how == "press") { Input.Press(new Vector2(100, 100), 0); Input.Release(0); }
             if (how == "escape") Run("key Escape");
@@ -184,6 +189,18 @@ namespace WindowFramework.Tests
             new WindowFrameContextMenu().Show(Vector2.zero, config, Find("HotbarDemo"), null);
             Input.Wait(0.1f);
             Assert.Equal("No options available", Menu.Q<Label>("ContextMenuNoOptionsLabel").text);
+
+            // A second Show, by another menu or the same one, replaces it; once closed the root picks as before.
+            var menu = new WindowFrameContextMenu();
+            config = new ContextMenuConfig { Title = "Two", Items = { new ContextMenuItem("One", () => { }) } };
+            menu.Show(Vector2.zero, config, Find("HotbarDemo"), null);
+            menu.Show(Vector2.zero, config, Find("HotbarDemo"), null);
+            Input.Wait(0.1f);
+            Assert.Equal("One", Items());
+            Assert.Single(menu.Query("ContextMenu").ToList());
+            Run("key Escape");
+            Assert.Null(Menu);
+            Assert.Equal(PickingMode.Ignore, Scene.Root.pickingMode);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using CALRERA.WindowFramework;
 using CALRERA.WindowFramework.Demo;
+using CALRERA.WindowFramework.VisualScripting;
 using Unity.VisualScripting;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -136,6 +137,19 @@ namespace WindowFramework.Tests
             Scene.ScriptingHost.SetActive(false);
             Run("unit SetThemeByIndexUnit Theme_Index=2");
             Assert.Equal(3, custom.Count);
+
+            // With event nodes in two graphs, one graph stopping leaves the other listening.
+            var other = new GameObject("OtherGraph");
+            foreach (var type in new[] { typeof(OnWindowAddedEventUnit), typeof(OnWindowRemovedEventUnit), typeof(OnThemeChangedEventUnit) })
+            {
+                StandInGraphRunner.StartListening(StandInGraphRunner.Define(type), other);
+                var stopped = StandInGraphRunner.Define(type);
+                StandInGraphRunner.StartListening(stopped, Scene.ScriptingHost);
+                StandInGraphRunner.StopListening(stopped, Scene.ScriptingHost);
+            }
+            Assert.Contains("event: OnWindowAddedEventUnit trigger", Cmd("click HotbarHelp"));
+            Assert.Contains("event: OnWindowRemovedEventUnit trigger", Cmd("unit CloseWindowUnit Window_Name=" + Help));
+            Assert.Contains("event: OnThemeChangedEventUnit trigger, Theme Index = 1", Cmd("unit SetThemeByIndexUnit Theme_Index=1"));
         }
 
         [Fact]

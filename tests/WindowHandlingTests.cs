@@ -142,6 +142,8 @@ namespace WindowFramework.Tests
 
             Menu("Close");
             Assert.Null(settings.panel);
+            settings.LockedFullscreen = true;
+            Assert.True(settings.Fullscreen);
         }
 
         [Fact]

@@ -76,8 +76,9 @@ namespace CALRERA.WindowFramework
             get => _lockedFullScreen;
             set
             {
-                _lockedFullScreen = value;
+                // Fullscreen is set before the lock, which SetFullScreenMode refuses to change.
                 if (value) Fullscreen = true;
+                _lockedFullScreen = value;
             }
         }
 
@@ -847,7 +848,7 @@ namespace CALRERA.WindowFramework
                             {
                                 // UndockTab and the dragger place windows with this position, so
                                 // it is converted to world space when the tab is attached.
-                                localMousePos = tabRoot.LocalToWorld(evt.mousePosition);
+                                localMousePos = tabRoot.LocalToWorld(evt.localMousePosition);
                             }
 
                             var restoredWindow = UndockTab(currentIdx, localMousePos);
@@ -1647,7 +1648,7 @@ namespace CALRERA.WindowFramework
             {
                 return;
             }
-            _lastMoveTime = Time.time;
+            _lastMoveTime = Time.realtimeSinceStartup;
 
             // If we're not already waiting for idle, start the process
             if (!_waitingForIdle)
@@ -1664,9 +1665,10 @@ namespace CALRERA.WindowFramework
         {
             try
             {
-                // The loop polls every 100 ms until a full second has passed since the last move.
-                // For example, moves at 0.0 s and 0.8 s lead to a save at about 1.8 to 1.9 s.
-                while ((Time.time - _lastMoveTime) < 1.0f)
+                // The loop polls every 100 ms until a full second of real time has passed since
+                // the last move, so a paused game (time scale 0) still saves. For example, moves
+                // at 0.0 s and 0.8 s lead to a save at about 1.8 to 1.9 s.
+                while ((Time.realtimeSinceStartup - _lastMoveTime) < 1.0f)
                 {
                     await System.Threading.Tasks.Task.Delay(100); // Check every 100ms
                 }
@@ -2211,6 +2213,15 @@ namespace CALRERA.WindowFramework
             // twice.
             WindowFrameController.OnThemeChanged -= ApplyControllerTheme;
             WindowFrameController.OnThemeChanged += ApplyControllerTheme;
+            // Detach unregistered the screen-size callback, so a reattached window (tab docking,
+            // tear-off) registers it again on the next tick, as on the first attach. A repeated
+            // registration is ignored.
+            schedule.Execute(() =>
+            {
+                if (panel?.visualTree == null) return;
+                _cachedPanel = panel;
+                panel.visualTree.RegisterCallback<GeometryChangedEvent>(OnOnScreenSizeChanged);
+            });
             var controller = WindowFrameController.Instance;
             if (controller != null)
             {

@@ -124,8 +124,9 @@ namespace CALRERA.WindowFramework
                 }
             }
 
-            // Only one menu per root: a menu already shown there is dropped first.
-            rootContainer.Q<WindowFrameContextMenu>()?.RemoveFromHierarchy();
+            // Only one menu per root: a menu already shown there is removed first, so its root
+            // handler goes and the root's own picking mode is back before it is saved below.
+            rootContainer.Q<WindowFrameContextMenu>()?.RemoveNow();
             _rootContainer = rootContainer;
             // The root's picking mode is saved and set to Position so the trickle-down handler
             // also gets clicks on empty space. RemoveNow restores it once.
@@ -175,6 +176,8 @@ namespace CALRERA.WindowFramework
             // outside-click dismissal.
             _rootContainer.RegisterCallback(_globalPointerDownCallback, TrickleDown.TrickleDown);
 
+            // A repeated Show replaces the items of the previous one.
+            _wrapper?.RemoveFromHierarchy();
             _wrapper = new();
             Add(_wrapper);
             _wrapper.name = "ContextMenu";

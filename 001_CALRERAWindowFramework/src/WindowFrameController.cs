@@ -741,6 +741,9 @@ namespace CALRERA.WindowFramework
 
         void OnDestroy()
         {
+            // A duplicate that Awake destroyed loaded no data and owns no theme session, so it
+            // leaves the save file and the shared theme data to the live controller.
+            if (Instance != this) return;
             // clean up player themes
             if (themeData != null && themeData.playerThemesEnabled) themeData.CleanPlayerThemes();
 
@@ -931,6 +934,7 @@ namespace CALRERA.WindowFramework
                 catch (Exception e)
                 {
                     WindowFrameTelemetry.LogPersistence("PERSISTENCE_LOAD_FAILED", null, e.GetType().Name, WindowFrameSettingsData?.Count ?? 0, root: RootElement);
+                    Debug.LogError("Failed to load window frame data from file, using defaults: " + e.Message);
                     SetDefaultValues();
                 }
             }

@@ -344,7 +344,8 @@ namespace CALRERA.WindowFramework
 
         private void GuardNavigation(NavigationMoveEvent evt)
         {
-            if (_stack.Count == 0) return;
+            // Between queued modals only the guard applies: nothing passes while a backdrop waits.
+            if (_stack.Count == 0) { Guard(evt); return; }
             if (!Allows(evt.target as VisualElement))
             {
                 // Navigation aimed outside the modal is blocked and focus is pulled back inside.
@@ -364,7 +365,7 @@ namespace CALRERA.WindowFramework
 
         private void OnKeyDown(KeyDownEvent evt)
         {
-            if (_stack.Count == 0) return;
+            if (_stack.Count == 0) { Guard(evt); return; }
             // Tab always cycles within the top modal, whatever its target. Before the top is
             // Ready, Allows rejects every element, so MoveFocus finds nothing and Focus returns
             // early.
@@ -554,8 +555,11 @@ namespace CALRERA.WindowFramework
                     }
                     else
                     {
-                        // The saved focus is cleared either way, so the next run captures fresh
-                        // focus.
+                        // The run is over (its queue may have been cancelled meanwhile), so a
+                        // backdrop kept for the next modal goes. The saved focus is cleared either
+                        // way, so the next run captures fresh focus.
+                        _transitionBackdrop?.RemoveFromHierarchy();
+                        _transitionBackdrop = null;
                         if (CanFocus(_sequenceReturnFocus) && _root.Contains(_sequenceReturnFocus)) _sequenceReturnFocus.Focus();
                         _sequenceReturnFocus = null;
                     }

@@ -220,13 +220,13 @@ namespace CALRERA.WindowFramework
 			// default.
 			for (int i = 0; i < Themes.Count; i++)
 			{
-				if (i != themeIndex)
+				if (i != themeIndex && Themes[i] != null)
 				{
 					Themes[i].isDefault = false;
 				}
 			}
 
-			if (themeIndex >= 0 && themeIndex < Themes.Count)
+			if (themeIndex >= 0 && themeIndex < Themes.Count && Themes[themeIndex] != null)
 			{
 				Themes[themeIndex].isDefault = true;
 				OnDefaultThemeChanged?.Invoke(themeIndex);
@@ -251,7 +251,7 @@ namespace CALRERA.WindowFramework
             // Unlike SetTheme this has no fallback, so callers must pass a valid index.
             if (Themes == null || index < 0 || index >= Themes.Count || Themes[index] == null || Themes[index].themeStyleSheet == null) throw new System.ArgumentException("Built-in theme index requires a valid configured stylesheet.");
             // Stored before the event so handlers reading ActiveThemeIndex see the new value.
-            SetField(ref _activeThemeIndex, index);
+            SetField(ref _activeThemeIndex, index, propertyName: nameof(ActiveThemeIndex));
             OnThemeChanged?.Invoke(index, Themes[index].themeStyleSheet);
         }
 		/// <summary>
@@ -307,8 +307,9 @@ namespace CALRERA.WindowFramework
 		public List<WindowFrameTheme> Themes { get => _themes; set { if ((_themes != value)) { SetField(ref _themes, value); } } }
         public void CleanPlayerThemes()
         {
-            // Removes only entries flagged as player themes, so configured themes stay.
-            Themes.RemoveAll((t) => t.PlayerTheme);
+            // Removes only entries flagged as player themes, so configured themes (and unassigned
+            // slots) stay.
+            Themes.RemoveAll((t) => t != null && t.PlayerTheme);
         }
 
         [Obsolete("Legacy runtime stylesheet copying was unsupported. This compatibility method performs no writes. "

@@ -186,9 +186,11 @@ namespace CALRERA.WindowFramework
                 return;
             }
 
-            // Keep current tooltip visible until cursor has actually reached the new target.
+            // Keep current tooltip visible until cursor has actually reached the new target. A
+            // close or fade-out already under way for this target is cancelled.
             if (_currentTarget == target && IsOpen)
             {
+                CancelFadeAndRestore();
                 return;
             }
 

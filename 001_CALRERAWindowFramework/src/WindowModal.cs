@@ -269,13 +269,15 @@ namespace CALRERA.WindowFramework
             LayoutCards();
 
             // TransitionEndEvent arrives per property and from children. Only the slot's own fade
-            // to near zero completes removal.
-            entry.Slot.RegisterCallbackOnce<TransitionEndEvent>(evt =>
+            // to near zero completes removal, and only that event unregisters the handler.
+            EventCallback<TransitionEndEvent> onFadeEnd = null;
+            entry.Slot.RegisterCallback(onFadeEnd = evt =>
             {
                 if (evt.target == entry.Slot &&
                     entry.Slot.resolvedStyle.opacity <= 0.01f &&
                     _cards.Contains(entry))
                 {
+                    entry.Slot.UnregisterCallback(onFadeEnd);
                     WindowFrameTelemetry.LogOperation(
                         "MODAL_CARD_TRANSITION_END",
                         TelemetryChannel.WindowGeometry,

@@ -20,7 +20,9 @@ namespace CALRERA.WindowFramework.Demo.VisualScripting
             {
                 if (_bridge == null)
                 {
-                    _bridge = GetComponent<WindowScriptingBridge>() ?? gameObject.AddComponent<WindowScriptingBridge>();
+                    // TryGetComponent, as ?? would keep a missing or destroyed component that
+                    // only compares equal to null.
+                    if (!TryGetComponent(out _bridge)) _bridge = gameObject.AddComponent<WindowScriptingBridge>();
                 }
                 return _bridge;
             }
@@ -33,7 +35,7 @@ namespace CALRERA.WindowFramework.Demo.VisualScripting
         {
             if (_bridge == null)
             {
-                _bridge = GetComponent<WindowScriptingBridge>() ?? gameObject.AddComponent<WindowScriptingBridge>();
+                if (!TryGetComponent(out _bridge)) _bridge = gameObject.AddComponent<WindowScriptingBridge>();
             }
         }
 

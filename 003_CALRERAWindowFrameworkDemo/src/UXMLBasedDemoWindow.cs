@@ -164,7 +164,7 @@ namespace CALRERA.WindowFramework.Demo
                         new ContextMenuItem("Crush can on forehead", () => { Debug.Log("Ouch, now you have a can sized ring on your forehead"); }, () => true),
                     }
                 };
-                element.AddManipulator(new ContextMenuActivator(menuConfig, button: MouseButton.RightMouse));
+                element.AddManipulator(new ContextMenuActivator(menuConfig, button: MouseButton.LeftMouse));
             }
 
             if (this.Q("RightClickIcon") != null)
@@ -477,6 +477,9 @@ namespace CALRERA.WindowFramework.Demo
                 var menuItem = new Label();
                 menuItem.AddToClassList("help-menu-item--label");
                 container.Add(menuItem);
+                // One click handler per row, made once: it loads the page of the item the row is
+                // bound to now, since rows are rebound on every page load and when recycled.
+                container.AddManipulator(new Clickable(() => { LoadPage((int)container.userData); }));
                 return container;
             };
 
@@ -490,7 +493,7 @@ namespace CALRERA.WindowFramework.Demo
                 if (label != null)
                 {
                     label.text = demoPage.menuText;
-                    container.AddManipulator(new Clickable(() => { LoadPage(index); }));
+                    container.userData = index;
                 }
             };
             // Every row is assumed to be 60 units tall. Labels that need more space are clipped
@@ -723,7 +726,7 @@ namespace CALRERA.WindowFramework.Demo
         /// </summary>
         private VisualElement CreateHelpLine(string label, string link)
         {
-            string text = $"<b>{label}</b>: <a href=\"{link}\">{link}</a>";
+            string text = $"<b>{label}</b><a href=\"{link}\">{link}</a>";
             var lineContainer = new VisualElement()
             {
                 style =

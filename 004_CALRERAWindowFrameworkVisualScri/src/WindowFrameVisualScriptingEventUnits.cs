@@ -26,6 +26,9 @@ namespace CALRERA.WindowFramework.VisualScripting
         /// </summary>
         protected override bool register => true;
 
+        /// <summary>Units listening now; the last one to stop removes the static handler.</summary>
+        private static int _listening;
+
         public override EventHook GetHook(GraphReference reference)
         {
             // This string must match the one passed to EventBus.Trigger in OnWindowAddedHandler,
@@ -53,6 +56,7 @@ namespace CALRERA.WindowFramework.VisualScripting
             // The handler is static, so removing it before adding keeps one subscription however
             // many units start listening. The EventBus then fans the event out to each listening
             // unit.
+            _listening++;
             WindowFrame.OnWindowFrameAdded -= OnWindowAddedHandler;
             WindowFrame.OnWindowFrameAdded += OnWindowAddedHandler;
         }
@@ -60,7 +64,7 @@ namespace CALRERA.WindowFramework.VisualScripting
         public override void StopListening(GraphStack stack)
         {
             base.StopListening(stack);
-            WindowFrame.OnWindowFrameAdded -= OnWindowAddedHandler;
+            if (--_listening == 0) WindowFrame.OnWindowFrameAdded -= OnWindowAddedHandler;
         }
 
         /// <summary>
@@ -91,6 +95,9 @@ namespace CALRERA.WindowFramework.VisualScripting
 
         protected override bool register => true;
 
+        /// <summary>Units listening now; the last one to stop removes the static handler.</summary>
+        private static int _listening;
+
         public override EventHook GetHook(GraphReference reference)
         {
             // Must match the hook string triggered in OnWindowRemovedHandler.
@@ -114,6 +121,7 @@ namespace CALRERA.WindowFramework.VisualScripting
         {
             base.StartListening(stack);
             // Remove-then-add keeps a single static subscription, as in OnWindowAddedEventUnit.
+            _listening++;
             WindowFrame.OnWindowFrameRemoved -= OnWindowRemovedHandler;
             WindowFrame.OnWindowFrameRemoved += OnWindowRemovedHandler;
         }
@@ -121,7 +129,7 @@ namespace CALRERA.WindowFramework.VisualScripting
         public override void StopListening(GraphStack stack)
         {
             base.StopListening(stack);
-            WindowFrame.OnWindowFrameRemoved -= OnWindowRemovedHandler;
+            if (--_listening == 0) WindowFrame.OnWindowFrameRemoved -= OnWindowRemovedHandler;
         }
 
         private static void OnWindowRemovedHandler(WindowFrame window)
@@ -149,6 +157,9 @@ namespace CALRERA.WindowFramework.VisualScripting
 
         protected override bool register => true;
 
+        /// <summary>Units listening now; the last one to stop removes the static handler.</summary>
+        private static int _listening;
+
         public override EventHook GetHook(GraphReference reference)
         {
             // Must match the hook string triggered in OnThemeChangedHandler.
@@ -172,6 +183,7 @@ namespace CALRERA.WindowFramework.VisualScripting
         {
             base.StartListening(stack);
             // Same remove-then-add pattern, so the static handler is attached once.
+            _listening++;
             WindowFrameController.OnThemeChanged -= OnThemeChangedHandler;
             WindowFrameController.OnThemeChanged += OnThemeChangedHandler;
         }
@@ -179,7 +191,7 @@ namespace CALRERA.WindowFramework.VisualScripting
         public override void StopListening(GraphStack stack)
         {
             base.StopListening(stack);
-            WindowFrameController.OnThemeChanged -= OnThemeChangedHandler;
+            if (--_listening == 0) WindowFrameController.OnThemeChanged -= OnThemeChangedHandler;
         }
 
         /// <summary>

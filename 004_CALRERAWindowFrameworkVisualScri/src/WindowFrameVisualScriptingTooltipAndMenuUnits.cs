@@ -170,6 +170,9 @@ namespace CALRERA.WindowFramework.VisualScripting
                     Title = menuTitle
                 };
 
+                // The entering flow has ended by the time an item is clicked, so the reference to
+                // this node's graph is taken now, while the flow still holds its stack.
+                var graphReference = flow.stack.ToReference();
                 // Each label becomes one item, and its position in the list is the index reported
                 // on selection.
                 if (labels != null)
@@ -187,11 +190,10 @@ namespace CALRERA.WindowFramework.VisualScripting
                             // label and index.
                             _lastSelectedLabel = itemText;
                             _lastSelectedIndex = index;
-                            // The entering flow has ended by the time an item is clicked, so a
-                            // fresh flow is started from a reference to the graph root.
-                            var graphReference = GraphReference.New(flow.stack.root, true);
+                            // A fresh flow is started from the reference taken on Enter; Run
+                            // disposes it when it ends.
                             var newFlow = Flow.New(graphReference);
-                            newFlow.Invoke(onItemSelected);
+                            newFlow.Run(onItemSelected);
                         }));
                     }
                 }

@@ -67,7 +67,8 @@ namespace Unity.VisualScripting
             this.stack = stack;
         }
 
-        public GraphStack stack { get; }
+        // Released when the flow is disposed, as a pooled flow's stack is.
+        public GraphStack stack { get; private set; }
 
         public static Flow New(GraphReference reference)
         {
@@ -167,6 +168,7 @@ namespace Unity.VisualScripting
         public void Dispose()
         {
             locals.Clear();
+            stack = null;
         }
     }
 }

@@ -43,6 +43,8 @@ namespace CALRERA.WindowFramework.Experimental
 
         private void OnMouseUp(MouseUpEvent evt)
         {
+            // A release with no drag of this icon under way (pressed elsewhere) is not a drop.
+            if (!isMoving) return;
             var result = false;
             Vector2 newPos;
             newPos = new Vector2();

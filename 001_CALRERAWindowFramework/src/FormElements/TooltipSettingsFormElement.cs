@@ -127,8 +127,8 @@ namespace CALRERA.WindowFramework.FormElements
         {
             // Detaches the change handlers so that assigning values below does not write them back
             // to PlayerPrefs. This also removes the attach, geometry and detach callbacks.
-            // RegisterCallbacks restores only the value handlers and detach, so later attaches no
-            // longer trigger this sync.
+            // RegisterCallbacks restores the value handlers and detach, and the detach handler
+            // registers the attach callback again, so the next attach syncs once more.
             UnregisterCallbacks();
 
             if (_tooltipsEnabledToggle != null)
@@ -393,9 +393,10 @@ namespace CALRERA.WindowFramework.FormElements
 
         private void OnDetachFromPanel(DetachFromPanelEvent evt)
         {
-            // Removes every callback, value handlers included. Control edits are not persisted
-            // until ConfigToInstance runs again.
+            // Removes every callback, value handlers included, but keeps the attach callback, so
+            // reattaching (reopening, docking as a tab) syncs the controls and restores them.
             UnregisterCallbacks();
+            RegisterCallback<AttachToPanelEvent>(OnAttachToPanel);
         }
         #endregion
     }

@@ -468,7 +468,7 @@ namespace CALRERA.WindowFramework.Manipulators
                 bool defaultTabDockingEnabled = theme != null ? theme.defaultTabDockingEnabled : true;
                 bool isTabDockingEnabled = PlayerPrefs.GetInt("WFW_WINDOW_TAB_DOCKING_ENABLED", defaultTabDockingEnabled ? 1 : 0) == 1;
                 
-                WindowFrame existingTarget = isTabDockingEnabled ? FindWindowDockedAt(_pendingDockState, wf) : null;
+                WindowFrame existingTarget = isTabDockingEnabled && wf.AllowTabDocking ? FindWindowDockedAt(_pendingDockState, wf) : null;
                 ShowDockPreview(root, previewRect, existingTarget);
             }
             else

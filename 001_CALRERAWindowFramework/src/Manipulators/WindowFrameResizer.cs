@@ -13,6 +13,8 @@ namespace CALRERA.WindowFramework.Manipulators
         /// Set only between a press this manipulator accepted and the matching release.
         /// </summary>
         private bool _active;
+        // The element measured and checked on press, which the moves resize.
+        private VisualElement _resizeTarget;
         private Vector2 _initialMousePos;
         private float _initialWindowLeft;
         private float _initialWindowTop;
@@ -106,6 +108,7 @@ namespace CALRERA.WindowFramework.Manipulators
                 _clickXOffset = e.mousePosition.x - _initialWindowLeft - _initialWindowWidth;
                 _clickYOffset = e.mousePosition.y - _initialWindowTop - _initialWindowHeight;
 
+                _resizeTarget = resizeTarget;
                 _active = true;
                 // Capture keeps move and up events coming to the handle after the pointer leaves
                 // its small area.
@@ -125,7 +128,7 @@ namespace CALRERA.WindowFramework.Manipulators
                 return;
             }
 
-            VisualElement resizeTarget = target.GetFirstOfType<WindowFrame>() ?? target.parent;
+            VisualElement resizeTarget = _resizeTarget;
             if (resizeTarget == null) return;
 
             // Before and after values are read only for the telemetry record.

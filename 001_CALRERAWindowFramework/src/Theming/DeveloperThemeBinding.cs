@@ -126,8 +126,8 @@ namespace CALRERA.WindowFramework.Theming {
         private void Enter(PointerEnterEvent evt) { if (evt.currentTarget == evt.target && evt.target is VisualElement element && _hovered.Add(element)) Refresh(true, "PointerEnter", element); }
         // <summary>Leave clears the element's hover state and refreshes its state-qualified values.</summary>
         private void Leave(PointerLeaveEvent evt) { if (evt.currentTarget == evt.target && evt.target is VisualElement element && _hovered.Remove(element)) Refresh(true, "PointerLeave", element); }
-        // <summary>Down marks the pressed element and its ancestors up to the scope as active.</summary>
-        private void Down(PointerDownEvent evt) { var owner = EventOwner(evt); if (owner == null) return; for (var element = evt.target as VisualElement; element != null; element = element == _scope ? null : element.parent) _active.Add(element); Refresh(true, "PointerDown", owner); }
+        // <summary>Down marks the pressed element and its ancestors up to the scope as active, and revisits every state candidate, as the ancestors may carry active rules.</summary>
+        private void Down(PointerDownEvent evt) { var owner = EventOwner(evt); if (owner == null) return; for (var element = evt.target as VisualElement; element != null; element = element == _scope ? null : element.parent) _active.Add(element); Refresh(true, "PointerDown"); }
         // <summary>Up clears the active state when the pointer is released.</summary>
         private void Up(PointerUpEvent evt) { if (EventOwner(evt) != null && _active.Count > 0) { _active.Clear(); Refresh(true, "PointerUp"); } }
         // <summary>Cancel clears the active state when the pointer is cancelled.</summary>
@@ -235,8 +235,8 @@ namespace CALRERA.WindowFramework.Theming {
                     foreach (var match in matches) {
                         if (!state.TryGetValue(match.Key, out var property)) {
                             state.Add(match.Key, property = new Property { Element = element, Name = match.Key, Original = Read(element, match.Key) });
-                            // OriginalDefault is captured only when the record is created, unlike
-                            // Original, which is re-read on each new ownership.
+                            // OriginalDefault is captured when the record is created, and again
+                            // on each new ownership of the default below.
                             if (element is WindowFrame created && (match.Key == "width" || match.Key == "height")) property.OriginalDefault = match.Key == "width" ? created.DefaultWidth : created.DefaultHeight;
                         }
                         if (property.Suppressed) continue;
@@ -265,6 +265,7 @@ namespace CALRERA.WindowFramework.Theming {
                             // elsewhere is left as it is. The width or height value must be a
                             // StyleLength, and its length number becomes the default.
                             if (!property.DefaultOwned || currentDefault == property.AppliedDefault) {
+                                if (!property.DefaultOwned) property.OriginalDefault = currentDefault;
                                 property.AppliedDefault = ((StyleLength)value).value.value;
                                 if (match.Key == "width") frame.DefaultWidth = property.AppliedDefault; else frame.DefaultHeight = property.AppliedDefault;
                                 property.DefaultOwned = true;

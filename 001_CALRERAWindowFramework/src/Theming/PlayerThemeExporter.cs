@@ -40,6 +40,7 @@ namespace CALRERA.WindowFramework.Theming
 					string inheritedId = "player-" + Guid.NewGuid().ToString("N");
 					// The staging folder sits inside the destination root, so the final move is a
 					// rename within one directory. Its random name keeps concurrent exports apart.
+					stage = "staging";
 					string stagingName = "staging-" + Guid.NewGuid().ToString("N");
 					staging = Path.Combine(destinationRoot, stagingName);
 					Directory.CreateDirectory(staging);
@@ -55,6 +56,7 @@ namespace CALRERA.WindowFramework.Theming
 					int imageIndex = 0;
 					if (preview != null)
 					{
+						stage = "preview image";
 						byte[] png = Encode(preview);
 						File.WriteAllBytes(Path.Combine(staging, "preview.png"), png);
 						document["preview"] = "preview.png";

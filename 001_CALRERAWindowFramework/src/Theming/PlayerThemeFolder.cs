@@ -12,6 +12,8 @@ namespace CALRERA.WindowFramework.Theming
     /// <summary>A loaded folder that owns one manifest and its decoded images.</summary>
     public sealed class PlayerThemeFolder : IDisposable
     {
+        /// <summary>Decoded bytes one folder may hold, cursor copies counted (a 4096×4096 image).</summary>
+        public const long MaximumDecodedBytes=64L*1024*1024;
         /// <summary>
         /// Owns every texture this folder decoded, whatever token, preview or extension slot refers
         /// to it. Dispose destroys exactly this list, and each file is added once because decodes
@@ -107,9 +109,9 @@ namespace CALRERA.WindowFramework.Theming
                         // textures stay readable and keep a CPU copy, so they count twice.
                         // Example: 256×256 costs 262,144 bytes, or 524,288 as a cursor.
                         long cost=checked((long)rawW*rawH*4*(linear?2:1));
-                        // Only guards the running total against long overflow; an
-                        // OverflowException reaches the outer handler.
-                        checked{_=decoded+cost;}
+                        // The running total, this image included, must stay within the budget
+                        // before anything is decoded; a long overflow reaches the outer handler.
+                        if(checked(decoded+cost)>MaximumDecodedBytes)throw new InvalidDataException("Images exceed the 64 MiB decode budget. Use smaller images.");
                         // The 2×2 size is a placeholder; LoadImage resizes the texture to the
                         // decoded image.
                         owned=new Texture2D(2,2,TextureFormat.RGBA32,false);

@@ -208,7 +208,7 @@ namespace CALRERA.WindowFramework.Theming
             var index = -1;
             // A player folder always builds on the default built-in. A built-in id must match a
             // built-in's StableId exactly. The first match wins.
-            for (var i = 0; i < _builtIns.Count; i++) if (folder != null ? _builtIns[i].isDefault : _builtIns[i].StableId == id) { index = i; break; }
+            for (var i = 0; i < _builtIns.Count; i++) if (_builtIns[i] != null && (folder != null ? _builtIns[i].isDefault : _builtIns[i].StableId == id)) { index = i; break; }
             if (index < 0) { error = "Configured baseline theme is unavailable."; return false; }
             try
             {

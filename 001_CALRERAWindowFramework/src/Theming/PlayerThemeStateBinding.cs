@@ -155,8 +155,8 @@ namespace CALRERA.WindowFramework.Theming
             bool unavailable = line && _element.ClassListContains("theme-settings-form__line-item--unavailable");
             // For example, an unavailable line item uses the error-subtle background whether or
             // not it is active.
-            string bg = unavailable ? "--wfw-color-error-subtle" : line ? active ? "--wfw-surface-elevated" : "--wfw-surface-background" : _tab ? active ? "--wfw-tab-bg-active" : "--wfw-tab-bg-inactive" : _hover ? "--wfw-context-menu-hover-bg" : null;
-            string fg = line ? "--wfw-text-primary" : _tab ? active ? "--wfw-text-primary" : "--wfw-text-secondary" : _hover ? "--wfw-text-accent" : "--wfw-context-menu-text";
+            string bg = unavailable ? "--wfw-color-error-subtle" : line ? active ? "--wfw-surface-elevated" : "--wfw-surface-background" : _tab ? active ? "--wfw-tab-bg-active" : "--wfw-tab-bg-inactive" : _hover && !disabled ? "--wfw-context-menu-hover-bg" : null;
+            string fg = line ? "--wfw-text-primary" : _tab ? active ? "--wfw-text-primary" : "--wfw-text-secondary" : _hover && !disabled ? "--wfw-text-accent" : "--wfw-context-menu-text";
             string border = unavailable ? "--wfw-color-error" : line ? active ? "--wfw-border-focus" : "--wfw-border-subtle" : _tab && active ? "--wfw-tab-border-active" : null;
             Label label = line ? null : _element.Q<Label>(className: _tab ? "windowFrame__tab-label" : "context-menu__item-label");
             // The label is compared by reference because the element's label child can be replaced

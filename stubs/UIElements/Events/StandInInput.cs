@@ -164,9 +164,10 @@ namespace UnityEngine.UIElements
             {
                 Send(Mouse(MouseUpEvent.GetPooled(), state, position, button), target, captured != null);
             }
-            // A primary press and release over the same element is a click on it.
+            // A primary press and release over the same element is a click on it (not when an
+            // element shown since the press covers it).
             if (state.pressTargets.Remove(button, out var pressed) && button == 0 && pressed.panel == panel
-                && pressed.worldBound.Contains(position))
+                && TargetAt(panel, position) is var under && (under == pressed || pressed.Contains(under)))
             {
                 Send(Pointer(ClickEvent.GetPooled(), state, position, button), pressed, false);
             }
