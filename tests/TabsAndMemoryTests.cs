@@ -52,15 +52,16 @@ namespace WindowFramework.Tests
             Assert.Equal("Example UXML Based Help", Help.Q<Label>("windowFrameTitle").text);
             Assert.Equal(DisplayStyle.None, Help.NestedTabs[1].Content.resolvedStyle.display);
 
-            // Torn off by one move past the threshold, the window comes out under the pointer.
+            // Torn off by the move past the threshold, the window comes out centred under the pointer.
             var tab = Find("windowTabTitleLabel@2").worldBound.center;
             var dropped = tab + new Vector2(0, 300);
             Input.Press(tab, 0);
+            StandInInput.PointerMove(Scene.Panel, dropped);
+            Assert.Equal((dropped.x - 200, dropped.y - 15), (inventory.style.left.value.value, inventory.style.top.value.value));
             Input.Move(dropped);
             Input.Release(0);
             Input.Wait(0.1f);
             Assert.Same(Scene.Root, inventory.parent);
-            Assert.True(inventory.Q("windowFrameHeader").worldBound.Contains(dropped));
             Assert.Equal(30, Slots(inventory));
             Assert.Empty(Help.NestedTabs);
             Assert.Equal(DisplayStyle.None, Help.Q("windowFrameTabBar").resolvedStyle.display);
