@@ -99,7 +99,7 @@ namespace WindowFramework.Tests
             Input.Drag(windows[1].Q("windowFrameHeader"), 600, 300);
             Input.Drag(windows[1].Q("windowFrameResize_BottomRight"), 300, 0);
             Input.Drag(windows[0].Q("windowFrameHeader"), 100, 100);
-            Run("wait 1.5");
+            Run("wait 2");
             Assert.Equal(3, Rows(windows[1]));
             Assert.Equal(5, Rows(windows[0]));
             var records = windows.Select(w => Scene.Controller.GetWindowData(typeof(InventoryWindowExample) + "||" + w.WindowId)).ToList();

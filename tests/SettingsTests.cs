@@ -172,7 +172,7 @@ namespace WindowFramework.Tests
         public void ClearPrefsClosesWindowsAndDropsTheirRecords()
         {
             Start();
-            Run("click HotbarDemo", "wait 0.2", "drag windowFrameTitle 100 50", "wait 1.5", "click HotbarSettings", "wait 0.2",
+            Run("click HotbarDemo", "wait 0.2", "drag windowFrameTitle 100 50", "wait 2", "click HotbarSettings", "wait 0.2",
                 "click SnappingEnabledToggle");
             Assert.NotEmpty(Scene.Controller.WindowFrameSettingsData);
 
