@@ -101,16 +101,16 @@ namespace CALRERA.WindowFramework.Example
         /// <summary>
         /// What the editor tool does for each built-in theme: reads every catalog token from a scope
         /// that carries the theme, attached to a panel of its own. The shipped themes name no font,
-        /// so they record the panel's default font.
+        /// so they record the panel's default font. The definitions are the demo's unless given.
         /// </summary>
-        public static PreparedThemeSnapshot Prepare(ThemeStyleSheet sheet, StyleSheet shared)
+        public static PreparedThemeSnapshot Prepare(ThemeStyleSheet sheet, StyleSheet shared, IEnumerable<DeveloperThemeDefinition> definitions = null)
         {
             var document = new GameObject("ThemePreparation").AddComponent<UIDocument>();
             var scope = new VisualElement();
             if (shared != null) scope.styleSheets.Add(shared);
             scope.styleSheets.Add(sheet);
             document.rootVisualElement.Add(scope);
-            var snapshot = new PreparedThemeSnapshot(sheet, scope, fontId: "panel-default", developerDefinitions: DemoDefinitions.All());
+            var snapshot = new PreparedThemeSnapshot(sheet, scope, fontId: "panel-default", developerDefinitions: definitions ?? DemoDefinitions.All());
             Object.DestroyImmediate(document.gameObject);
             return snapshot;
         }

@@ -119,13 +119,7 @@ namespace WindowFramework.Tests
             Scene = DemoScene.Build(beforeStart: s =>
             {
                 foreach (var theme in s.ThemeData.Themes)
-                {
-                    var document = new GameObject("Preparation").AddComponent<UIDocument>();
-                    document.rootVisualElement.styleSheets.Add(s.ThemeData.ApplicationStyleSheets[0]);
-                    document.rootVisualElement.styleSheets.Add(theme.themeStyleSheet);
-                    theme.SetPreparedSnapshot(new PreparedThemeSnapshot(theme.themeStyleSheet, document.rootVisualElement, "panel-default", developerDefinitions: new[] { definition }));
-                    UnityEngine.Object.DestroyImmediate(document.gameObject);
-                }
+                    theme.SetPreparedSnapshot(DemoScene.Prepare(theme.themeStyleSheet, s.ThemeData.ApplicationStyleSheets[0], new[] { definition }));
             });
             Input = new CommandRunner(Scene, Log);
             Assert.True(Runtime.Select("player-plain", out _));

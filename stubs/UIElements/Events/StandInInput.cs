@@ -157,7 +157,8 @@ namespace UnityEngine.UIElements
                 state.clickCount = 1;
             }
             var captured = Capturing(panel, PointerId.mousePointerId);
-            var target = captured ?? TargetAt(panel, position);
+            var under = TargetAt(panel, position);
+            var target = captured ?? under;
             var pointerEvent = Pointer(PointerUpEvent.GetPooled(), state, position, button);
             Send(pointerEvent, target, captured != null);
             if (!pointerEvent.defaultPrevented)
@@ -167,7 +168,7 @@ namespace UnityEngine.UIElements
             // A primary press and release over the same element is a click on it (not when an
             // element shown since the press covers it).
             if (state.pressTargets.Remove(button, out var pressed) && button == 0 && pressed.panel == panel
-                && TargetAt(panel, position) is var under && (under == pressed || pressed.Contains(under)))
+                && (under == pressed || pressed.Contains(under)))
             {
                 Send(Pointer(ClickEvent.GetPooled(), state, position, button), pressed, false);
             }
